@@ -1,7 +1,7 @@
 using System;
 using ValteLin.DeviceTypes;
 using System.Collections.Generic;
-using ValteLin.StorageCard.TOC;
+using static ValteLin.StorageCard.TOC;
 using ValteLin.ViewModel;
 
 namespace ValteLin

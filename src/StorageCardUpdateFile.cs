@@ -1,4 +1,4 @@
-using ValteLin.StorageCard.TOC;
+using static ValteLin.StorageCard.TOC;
 
 namespace ValteLin
 {

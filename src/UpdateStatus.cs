@@ -4,7 +4,6 @@ using System.Diagnostics;
 using ValteLin.Types;
 using ValteLin.ViewModel;
 using ValteLin.StorageCard;
-using ValteLin.Utils.Extensions;
 
 namespace ValteLin
 {

@@ -3,8 +3,7 @@ using System.Timers;
 using System.Windows.Controls;
 
 using ValteLin.Properties;
-using ValteLin.Types.Universal;
-using ValteLin.Types.KBusFlasherTypes;
+using static ValteLin.Types.KBusFlasherTypes;
 using ValteLin.Utils;
 
 namespace ValteLin.DeviceTypes {

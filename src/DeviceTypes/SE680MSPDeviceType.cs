@@ -1,5 +1,4 @@
-using ValteLin.Types.Universal;
-using ValteLin.Types.KBusFlasherTypes;
+using static ValteLin.Types.KBusFlasherTypes;
 using ValteLin.Utils;
 
 namespace ValteLin.DeviceTypes {

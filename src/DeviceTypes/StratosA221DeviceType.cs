@@ -3,8 +3,7 @@ using System.Windows;
 using System.Timers;
 using System.Windows.Controls;
 
-using ValteLin.Types.Universal;
-using ValteLin.Types.KBusFlasherTypes;
+using static ValteLin.Types.KBusFlasherTypes;
 using System.Windows.Media.TextFormatting;
 using ValteLin.Utils;
 

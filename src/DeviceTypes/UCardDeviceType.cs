@@ -1,6 +1,5 @@
 using System.Collections.Generic;
-using ValteLin.Types.Universal;
-using ValteLin.Types.KBusFlasherTypes;
+using static ValteLin.Types.KBusFlasherTypes;
 using ValteLin.Utils;
 
 namespace ValteLin.DeviceTypes {

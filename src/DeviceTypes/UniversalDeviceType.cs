@@ -1,4 +1,3 @@
-using ValteLin.Types.Universal;
 using ValteLin.Utils;
 
 namespace ValteLin.DeviceTypes {

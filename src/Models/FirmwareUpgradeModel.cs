@@ -1,4 +1,4 @@
-using Paraly.DeviceCommunication;
+using Landezo.DeviceCommunication;
 using System;
 using System.Collections.Generic;
 using System.Configuration.Provider;
@@ -17,7 +17,7 @@ using ValteLin.StorageCard;
 using ValteLin.Utils;
 using ValteLin.ViewModel;
 using Xceed.Wpf.Toolkit;
-using KbusHidFactory;
+using static ValteLin.KbusHidFactory;
 using static ValteLin.Types.KBusFlasherTypes;
 using Localization;
 using System.Windows;

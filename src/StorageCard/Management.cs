@@ -84,7 +84,7 @@ namespace ValteLin.StorageCard {
             uint pageNo = 0;
             Byte[] dataBuffer = new Byte[FlashInfo.BytesPerPageCount * FlashInfo.TOCpageCount];
             KbusTypes.KbusReturnCodes temp = this._cmd.ReadPage( pageNo, dataBuffer, 0 );
-            if ( temp != KbusTypes.KbusReturnCodes.KBUSERR_NOERROR ) {
+            if ( temp != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
                 Trace.TraceError( "Read page {0} failed.", pageNo );
                 throw new IOException( "Read page failed.", (int) pageNo );
             }
@@ -111,7 +111,7 @@ namespace ValteLin.StorageCard {
             Trace.TraceInformation( "Read pages from {0}.TOC ...", which );
             for ( uint pageNo = FlashInfo.TOCfirstPage; pageNo <= FlashInfo.TOClastPage; pageNo++ ) {
                 KbusTypes.KbusReturnCodes temp = this._cmd.ReadPage( pageNo, dataBuffer, offsetInDataBuffer );
-                if ( temp != KbusTypes.KbusReturnCodes.KBUSERR_NOERROR ) {
+                if ( temp != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
                     Trace.TraceError( "Read page {0} failed.", pageNo );
                     throw new IOException( "Read page failed.", (int) pageNo );
                 }
@@ -202,7 +202,7 @@ namespace ValteLin.StorageCard {
             foreach ( uint sector in FlashInfo.TOCsectors ) {
                 KbusTypes.KbusReturnCodes temp = this._cmd.EraseSector( sector );
 
-                if ( temp != KbusTypes.KbusReturnCodes.KBUSERR_NOERROR ) {
+                if ( temp != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
                     Trace.TraceError( "Erase sector {0} failed.", sector );
                     throw new IOException( "Erase sector failed.", (int) sector );
                 }
@@ -225,7 +225,7 @@ namespace ValteLin.StorageCard {
                 Array.Copy( tocData, dataIndex, pageData , 0, length );
 
                 KbusTypes.KbusReturnCodes temp = this._cmd.WritePage( pageNo, pageData );
-                if ( temp != KbusTypes.KbusReturnCodes.KBUSERR_NOERROR ) {
+                if ( temp != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
                     Trace.TraceError( "Write TOC page {0} failed.", pageNo );
                     throw new IOException( "Write TOC page failed.", (int) pageNo );
                 }
@@ -241,7 +241,7 @@ namespace ValteLin.StorageCard {
             crcData[crcData.Length - 2] = BitConverter.GetBytes( crc )[0];
             crcData[crcData.Length - 1] = BitConverter.GetBytes( crc )[1];
             KbusTypes.KbusReturnCodes tempRet = this._cmd.WritePage( FlashInfo.TOClastPage, crcData );
-            if ( tempRet != KbusTypes.KbusReturnCodes.KBUSERR_NOERROR ) {
+            if ( tempRet != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
                 Trace.TraceError( "Write Crc to page {0} failed.", FlashInfo.TOClastPage );
                 throw new IOException( "Write Crc to page failed.", (int) FlashInfo.TOClastPage );
             }
@@ -258,7 +258,7 @@ namespace ValteLin.StorageCard {
             updFile.FilePath    = Path.GetTempFileName();
             LibCrypt.ReturnCode temp = LibCrypt.lcr_u32InitLib( LibCrypt.au32Bucket );
             temp = LibCrypt.lcr_u32DecodeFile( LibCrypt.GetNextToken(), filePath, updFile.FilePath );
-            if ( temp != LibCrypt.ReturnCode.Ok ) throw new FileFormatException( "Decode LCR-file failed" );
+            if ( temp != LibCrypt.ReturnCode.LCR_OK ) throw new FileFormatException( "Decode LCR-file failed" );
             LibCrypt.lcr_Free();
         }
 
@@ -274,7 +274,7 @@ namespace ValteLin.StorageCard {
 
             LibCrypt.ReturnCode temp = LibCrypt.lcr_u32InitLib( LibCrypt.au32Bucket );
             temp = LibCrypt.lcr_u32EncodeFile( LibCrypt.GetNextToken(), filePath, updFile.FilePath );
-            if ( temp != LibCrypt.ReturnCode.Ok ) throw new FileFormatException( "Decode LCR-file failed" );
+            if ( temp != LibCrypt.ReturnCode.LCR_OK ) throw new FileFormatException( "Decode LCR-file failed" );
             LibCrypt.lcr_Free();
         }
 
@@ -384,7 +384,7 @@ namespace ValteLin.StorageCard {
                 flashSize               = info.FlashSize * 1024;
                 updateFile.BinData      = new Byte[flashSize];
                 IntelHex.ReturnCode temp= IntelHex.LoadFile( hexFilePath, uiBlock, updateFile.BinData, ref flashSize, iiBlock, ref iiAdd );
-                if ( temp != IntelHex.ReturnCode.Ok ) throw new FileFormatException( "Parse HEX-file failed" );
+                if ( temp != IntelHex.ReturnCode.HEX_SUCCESS ) throw new FileFormatException( "Parse HEX-file failed" );
 
                 String id = iiBlock.BytesToIdentInfo().Id;
                 Trace.TraceInformation("Project-ID from file: {0} vs. Project-ID from supported Devices {1}", id, entry.Key);
@@ -485,7 +485,7 @@ namespace ValteLin.StorageCard {
             // the sector after it is erased too.
             for ( uint secNo = FlashInfo.Adr2SectorNo( startAddress ); secNo <= FlashInfo.Adr2SectorNo( startAddress + (uint) binDataLength ); secNo++ ) {                
                 KbusTypes.KbusReturnCodes temp = this._cmd.EraseSector( (uint) secNo );
-                if ( temp != KbusTypes.KbusReturnCodes.KBUSERR_NOERROR ) {
+                if ( temp != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
                     Trace.TraceError( "Erase sector {0} failed.", secNo );
                     throw new IOException( "Erase sector failed.", (int) secNo );
                 }
@@ -511,7 +511,7 @@ namespace ValteLin.StorageCard {
 
                 realSize +=  length;
                 KbusTypes.KbusReturnCodes temp = this._cmd.WritePage( pageNo, pageData );
-                if ( temp != KbusTypes.KbusReturnCodes.KBUSERR_NOERROR ) {
+                if ( temp != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
                     Trace.TraceError( "Write data page {0} failed.", pageNo );
                     throw new IOException( "Write data page {0} failed.", (int) pageNo );
                 }
