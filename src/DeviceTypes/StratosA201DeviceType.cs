@@ -2,7 +2,7 @@ namespace ValteLin.DeviceTypes
 {
     /// <summary>
     /// Stratos A201 device type, built like the A405: sub-variants are picked by the last three
-    /// characters of the device type id, and ids starting with "00001" or "00003" (IF3000) are
+    /// characters of the device type id, and ids starting with its main id or "00003" (IF3000) are
     /// recognised. The main id, fallback layout and ident block are chosen in the A405's form.
     /// </summary>
     class StratosA201DeviceType : AbstractDeviceType
@@ -39,7 +39,7 @@ namespace ValteLin.DeviceTypes
         {
             if (string.IsNullOrEmpty(deviceTypeId) || deviceTypeId.Length < 3) return "";
 
-            if (deviceTypeId.StartsWith("00001"))
+            if (deviceTypeId.StartsWith(MainDeviceTypeId))
             {
                 switch (deviceTypeId.Substring(deviceTypeId.Length - 3))
                 {
@@ -73,7 +73,7 @@ namespace ValteLin.DeviceTypes
         {
             if (deviceTypeId == null) return null;
 
-            if (deviceTypeId.StartsWith("00001"))
+            if (deviceTypeId.StartsWith(MainDeviceTypeId))
             {
                 switch (deviceTypeId.Substring(deviceTypeId.Length - 3))
                 {
