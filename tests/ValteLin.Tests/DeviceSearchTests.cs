@@ -23,10 +23,11 @@ namespace ValteLin.Tests
             var com = Device("COM5");
             Part(com, "0_0_0", Ident("00004000", "010000", "11"));
             Part(com, "0_0_1", Ident("00004000", "010100", "12"));
-            Part(com, "0_0_2", Ident("00004888", "010203", "13"));
+            var a405 = Type<StratosA405DeviceType>();
+            Part(com, "0_0_2", a405.FallbackIdentBlock, a405.FallbackUpdateInfoBlock);
             Part(com, "0_1_0", Ident("00003000", "030000", "14"));
 
-            Select(Type<StratosA405DeviceType>(), "COM5");
+            Select(a405, "COM5");
             WaitForStep("DeviceSelected");
 
             var device = Model.SelectedDevice;
@@ -35,8 +36,9 @@ namespace ValteLin.Tests
             Assert.EndsWith("COM5", device.DeviceName);
             Assert.Equal(new[] { "000", "001", "002", "010" }, device.Firmwares.Select(f => f.Pta.ByteString));
             var baseFirmware = device.GetFirmwareForPta(new Utils.Pta(0, 0, 2));
-            Assert.Equal("01.02.03", baseFirmware.Version);
-            Assert.Equal("13", baseFirmware.BuildNumber);
+            Assert.Equal("01.00.02", baseFirmware.Version);
+            Assert.Equal("131", baseFirmware.BuildNumber);
+            Assert.Equal(a405.FallbackUpdateInfoBlock, baseFirmware.UpdateInfoBlock);
             Assert.Equal("BASE", baseFirmware.SubTypeName);
             Assert.Equal("IF3000", device.GetFirmwareForPta(new Utils.Pta(0, 1, 0)).SubTypeName);
             Assert.Equal("01.01.00", device.MainFirmware.Version);
@@ -46,16 +48,18 @@ namespace ValteLin.Tests
         public void FindsMemoRailDeviceWithBootloaderAndMainware()
         {
             var com = Device("COM6");
-            Part(com, "0_0_0", Ident("000300", "010000", "5"));
+            var memoRail = Type<MemoRailAnalogDeviceType>();
+            Part(com, "0_0_0", memoRail.FallbackIdentBlock);
             Part(com, "0_0_1", Ident("000300", "010100", "6"));
 
-            Select(Type<MemoRailAnalogDeviceType>(), "COM6");
+            Select(memoRail, "COM6");
             WaitForStep("DeviceSelected");
 
             var device = Model.SelectedDevice;
             Assert.Equal("000300", device.DeviceTypeId);
             Assert.Equal(2, device.Firmwares.Count);
             Assert.True(device.Firmwares[0].Pta.Is(0, 0, 0));
+            Assert.Equal(memoRail.FallbackUpdateInfoBlock, device.Firmwares[0].UpdateInfoBlock);
             Assert.Equal("01.01.00", device.MainFirmware.Version);
             Assert.Equal("6", device.MainFirmware.BuildNumber);
         }
@@ -86,10 +90,11 @@ namespace ValteLin.Tests
         public void FindsPortavoOverUsb()
         {
             var usb = Device("USB1", "vid=0x10C4 pid=0xEA80 product=904_PH serial=P1 manufacturer=Test");
-            Part(usb, "0_0_0", Ident("002100", "010000", "7"));
+            var portavo = Type<Portavo904DeviceType>();
+            Part(usb, "0_0_0", portavo.FallbackIdentBlock);
             Part(usb, "0_0_1", Ident("002100", "010500", "8"));
 
-            Select(Type<Portavo904DeviceType>());
+            Select(portavo);
             WaitForStep("DeviceSelected");
 
             var device = Assert.IsType<UsbDevice>(Model.SelectedDevice);

@@ -18,8 +18,6 @@ namespace ValteLin.Tests
     /// </summary>
     public class FirmwareJobTests
     {
-        private static readonly byte[] A405UpdateInfo = new StratosA405DeviceType().FallbackUpdateInfoBlock;
-
         public FirmwareJobTests()
         {
             NewBus();
@@ -33,8 +31,9 @@ namespace ValteLin.Tests
             var com = Device("COM5");
             Part(com, "0_0_0", Ident("00004000", "010000", "11"));
             Part(com, "0_0_1", Ident("00004000", "010100", "12"));
-            Part(com, "0_0_2", Ident("00004888", "010203", "13"), A405UpdateInfo);
-            Select(Type<StratosA405DeviceType>(), "COM5");
+            var a405 = Type<StratosA405DeviceType>();
+            Part(com, "0_0_2", a405.FallbackIdentBlock, a405.FallbackUpdateInfoBlock);
+            Select(a405, "COM5");
             WaitFor(() => Model.CurrentStep == "DeviceSelected" && Model.SelectedDevice != null, "device");
             return com;
         }
@@ -42,22 +41,25 @@ namespace ValteLin.Tests
         [Fact]
         public void FileChoosesDeviceType()
         {
+            var a405 = Type<StratosA405DeviceType>();
             Select(Type<UniversalDeviceType>());
-            Model.LoadFileAndSetDeviceType(Hex("base.hex", 0x106000, Ident("00004888", "020000", "21")));
+            Model.LoadFileAndSetDeviceType(Hex("base.hex", a405.FallbackUpdateInfo.IdentBlockAdr, a405.FallbackIdentBlock));
 
-            Assert.IsType<StratosA405DeviceType>(Model.SelectedDeviceType);
+            Assert.Same(a405, Model.SelectedDeviceType);
             var file = Model.SelectedMainwareFile;
             Assert.True(file.IsValid);
             Assert.Equal("00004888", file.DeviceTypeId);
-            Assert.Equal("02.00.00", file.Version);
-            Assert.Equal("21", file.BuildNumber);
+            Assert.Equal("01.00.02", file.Version);
+            Assert.Equal("131", file.BuildNumber);
             Assert.Equal("BASE", file.SubTypeName);
             Assert.Equal("base.hex", Model.UpdateFileOrArchiveFileName);
 
             // Old ident layout of IdentVersion 0.
-            Model.LoadFileAndSetDeviceType(Hex("memorail.hex", 0x0a0000, Ident("000300", "010700", "4")));
-            Assert.IsType<MemoRailAnalogDeviceType>(Model.SelectedDeviceType);
-            Assert.Equal("01.07.00", Model.SelectedMainwareFile.Version);
+            var memoRail = Type<MemoRailAnalogDeviceType>();
+            Model.LoadFileAndSetDeviceType(Hex("memorail.hex", memoRail.FallbackUpdateInfo.IdentBlockAdr, memoRail.FallbackIdentBlock));
+            Assert.Same(memoRail, Model.SelectedDeviceType);
+            Assert.Equal("000300", Model.SelectedMainwareFile.DeviceTypeId);
+            Assert.Equal("01.00.00", Model.SelectedMainwareFile.Version);
 
             // No type knows this one: the placeholder stays, invalid.
             Model.LoadFileAndSetDeviceType(Hex("unknown.hex", 0x106000, Ident("00099001", "010000", "1")));
