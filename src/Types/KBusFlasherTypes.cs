@@ -10,20 +10,16 @@ namespace ValteLin.Types
     public static class KBusFlasherTypes
     {
         /// <summary>
-        /// Values must stay equal to the codes the native library returns. The KBF_STATUS_* values
-        /// are what KBF_GetUpdateStatus reports as current action.
+        /// Values must stay equal to the codes the native library returns; its other errors are
+        /// 2 and 4 to 7. The KBF_STATUS_* values are what KBF_GetUpdateStatus reports as current
+        /// action.
         /// </summary>
         public enum ReturnCode
         {
             KBF_OK = 0,
             KBF_SUCCESS = 0,
             KBF_UNKOWN_SUCCESS = 1,
-            KBF_ERROR = 2,
             KBF_DEVICE_ACCESS_ERROR = 3,
-            KBF_FILE_ERROR = 4,
-            KBF_INVALID_HEX_FILE = 5,
-            KBF_INVALID_PARAMETER = 6,
-            KBF_NO_IDENT_BLOCK = 7,
             KBF_STATUS_RESET_TRANSMITTER = 80,
             KBF_STATUS_FLASH_ERASE = 81,
             KBF_STATUS_FLASH__WRITE = 82,
