@@ -38,8 +38,7 @@ namespace Landezo.DeviceCommunication
         public string GetValueAsVersion(string fieldName)
         {
             var text = GetValueAsAscii(fieldName);
-            if (text.Length != 6 || !text.All(char.IsDigit)) return text;
-            return text.Substring(0, 2) + "." + text.Substring(2, 2) + "." + text.Substring(4, 2);
+            return text.Length == 6 && text.All(char.IsDigit) ? ValteLin.StorageCard.Management.DottedVersion(text) : text;
         }
     }
 

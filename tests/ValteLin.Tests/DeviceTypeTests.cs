@@ -30,7 +30,7 @@ namespace ValteLin.Tests
             Assert.Equal("108", old.GetValueAsVersion("BuildNumber").Trim());
 
             // Every type with fallback blocks recognises its own block, as the file detection needs.
-            foreach (var type in FirmwareUpgradeModelTypes().Where(t => t.FallbackIdentBlock?.Length == 80))
+            foreach (var type in TestData.Model.DeviceTypeList.Where(t => t.FallbackIdentBlock?.Length == 80))
             {
                 var result = KbusCommandExecutor.BuildKbusCommandResult(type.FallbackIdentBlock, type.IdentVersion == 0 ? "BootloaderIdentBlockOld" : "IdentBlockOfPDA");
                 Assert.True(AbstractDevice.CheckMainDeviceType(result.GetValueAsAscii("DeviceType"), type.MainDeviceTypeId), type.DeviceTypeName);
@@ -105,11 +105,6 @@ namespace ValteLin.Tests
             Assert.Equal("Portavo 904 X pH", HidConnectionInfo.LookupProductName("904XPH"));
             Assert.Null(HidConnectionInfo.LookupProductName("905 PH"));
             Assert.Null(HidConnectionInfo.LookupProductName(null));
-        }
-
-        private static System.Collections.Generic.IEnumerable<AbstractDeviceType> FirmwareUpgradeModelTypes()
-        {
-            return Models.FirmwareUpgradeModel.Instance.DeviceTypeList;
         }
     }
 }
