@@ -69,8 +69,9 @@ namespace ValteLin
             // jump fails, or an IOException or CommandException occurs.
             if (deviceDefinition == null) return null;
 
-            // A transmitter left over from an earlier call keeps its original port, even if
-            // comPortName differs.
+            // A transmitter left over from an earlier call is kept only for the same port.
+            if (_discoveryTransmitter != null && _discoveryTransmitter.PortName != comPortName)
+                ResetTransmitter();
             if (_discoveryTransmitter == null)
                 _discoveryTransmitter = new ComKbusTransmitter(comPortName, false);
             try
@@ -192,9 +193,10 @@ namespace ValteLin
 
                     result = KbusCommandExecutor.Exec(_discoveryTransmitter, 0xF, "IdentBlockOfPDA",
                         new[] { pta.P, pta.T, pta.A }, false);
+                    // An error reply ends the scan as a communication error.
                     if (result.IsErrorResult)
                     {
-                        Trace.TraceError("IdentBlockOfPDA: kbus failed.");
+                        throw new CommandException("IdentBlockOfPDA: kbus failed.");
                     }
                     else
                     {
@@ -380,7 +382,7 @@ namespace ValteLin
             
             if (!int.TryParse(strPort, out var nPort)) return false;
             
-            if (Firmwares.Count < 2) return false;
+            if (Firmwares.Count < 2 || Firmwares[1] == null) return false;
             var updateInfo = Firmwares[1].UpdateInfo;
             
             // Set transmission speed
@@ -404,6 +406,8 @@ namespace ValteLin
                     if (result.IsErrorResult)
                     {
                         Trace.TraceError("SetBaudrate failed.");
+                        transmitter.Disconnect();
+                        return false;
                     }
 
                     transmitter.Disconnect();

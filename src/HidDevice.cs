@@ -67,6 +67,7 @@ namespace ValteLin
             var ret = new HidDevice
             {
                 UsbPath = selectedUsbPath,
+                SerialNumber = _discoveredDevices[selectedUsbPath].SerialNumber,
                 DeviceDefinition = deviceDefinition,
                 DeviceTypeId = DeviceTypes.UCardDeviceType.CardDeviceTypeId
             };

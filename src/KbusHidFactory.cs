@@ -285,7 +285,7 @@ namespace ValteLin
             var index = eventArgs.Work.Index;
             var inParms = eventArgs.Work.InParms;
             var access = (byte)(eventArgs.Work.WriteAccess ? 1 : 0);
-            byte realLength;
+            ushort realLength;
             var customtemp = false;
             // Both buffers hold 500 bytes. Input longer than that would overflow the copy below,
             // and the device reply is capped at the receive buffer length.
@@ -321,9 +321,8 @@ namespace ValteLin
                     var upshiftRet = Kbus_u32Command(handle, KBUS_STARTUP_ADDRESS, 0x01, 200, KBUS_ACCESS_WRITE, dataBuffer, (ushort)dataBuffer.Length, dataBufferReceived, (ushort)dataBufferReceived.Length, sizeBufferReceived);
                         Array.Clear(dataBuffer, 0, dataBuffer.Length);
                      upshiftRet = Kbus_u32Command(handle, KBUS_STARTUP_ADDRESS, 0x01, 200, KBUS_ACCESS_READ, dataBuffer, 0, dataBufferReceived, (ushort)dataBufferReceived.Length, sizeBufferReceived);
-                    // The read's reply goes to dataBufferReceived, so dataBuffer, which was just
-                    // cleared, gives 0 here unless the native call writes into its input array.
-                    int reduced =BitConverter.ToInt32(dataBuffer,0);
+                    // The baud rate the device answers at low speed; 0 when it does not answer.
+                    int reduced =BitConverter.ToInt32(dataBufferReceived,0);
                     // A positive value or an unknown-slot error (1010) keeps low speed. Any other
                     // result closes the handle and reconnects at high speed.
                     if ((reduced > 0)||(upshiftRet == 1010))
@@ -354,9 +353,7 @@ namespace ValteLin
                 return;
             }
 
-            // The length is cast to a byte, so input longer than 255 bytes wraps around, e.g. 300
-            // becomes 44.
-            realLength = (byte)inParms.Length;
+            realLength = (ushort)inParms.Length;
             if (realLength > 0)
             {
                 {
@@ -393,6 +390,7 @@ namespace ValteLin
                 {
                     Trace.TraceError(e.GetType() + ":" + e.Message);
                     eventArgs.Work.OutParms = new byte[] { 0xFF, 0x00, 0xFF };
+                    ret = (uint)KbusTypes.KbusReturnCodes.KBUS_ERROR_READ;
                 }
             }
 
@@ -402,9 +400,8 @@ namespace ValteLin
             eventArgs.Work.OutParms = new byte[0];
             if (ret == 0)
             {
-                // Only the low byte of the received size is used, so a reply longer than 255 bytes
-                // is cut short. A size of 0 leaves OutParms empty.
-                var estimatedBytes = sizeBufferReceived[0];
+                // The received size is two bytes, low byte first. A size of 0 leaves OutParms empty.
+                var estimatedBytes = BitConverter.ToUInt16(sizeBufferReceived, 0);
 
                 if (estimatedBytes > 0)
                 {

@@ -108,13 +108,16 @@ namespace ValteLin
         /// </summary>
         public void Clear()
         {
-            // Clears both queues without taking the lock, so it can race with QueueForWork and the
-            // worker. The Set followed by Reset leaves the signal off. Waiters on the dropped
-            // items are never signalled.
-            _workQueue.Clear();
-            _triggerQueue.Clear();
-            _waitProcess.Set();
-            _waitProcess.Reset();
+            // Clears both queues under the lock that QueueForWork and the worker take. The Set
+            // followed by Reset leaves the signal off. Waiters on the dropped items are never
+            // signalled.
+            lock (_workQueue)
+            {
+                _workQueue.Clear();
+                _triggerQueue.Clear();
+                _waitProcess.Set();
+                _waitProcess.Reset();
+            }
         }
 
         /// <summary>

@@ -137,9 +137,7 @@ namespace ValteLin
                 _lastTime.Add(status, DateTime.Now);
                 return inSecs - 1;
             }
-            // The long tick difference is cast to int before dividing, so gaps longer than about
-            // 214 s overflow.
-            int outSecs = (int)(DateTime.Now.Ticks - _lastTime[status].Ticks) / 10000000;
+            int outSecs = (int)((DateTime.Now.Ticks - _lastTime[status].Ticks) / 10000000);
             _lastTime[status] = DateTime.Now;
             return inSecs - outSecs > 0 ? inSecs - outSecs : 0;
         }

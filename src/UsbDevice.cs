@@ -134,10 +134,9 @@ namespace ValteLin
             uint nofDevices;
             KbusFlasher.KBF_HIDGetNumDevices(out nofDevices);
 
-            KBusFlasherTypes.ReturnCode returnCode;
+            KBusFlasherTypes.ReturnCode returnCode = KBusFlasherTypes.ReturnCode.KBF_DEVICE_ACCESS_ERROR;
             uint index = 0;
-            // If no path matches, index ends equal to nofDevices and is still passed to the open
-            // call below.
+            // If no path matches, index ends equal to nofDevices and the update connection fails.
             for (; index < nofDevices; index++)
             {
                 StringBuilder pathname = new StringBuilder(10000);
@@ -160,10 +159,10 @@ namespace ValteLin
                     break;
                 }
             }
+            if (index == nofDevices) return false;
 
             // The open is retried with growing pauses: 0, 3 s, 6 s, then 12 s, about 21 s in
-            // total. A failure on the last try is not checked here, and the reset below runs
-            // anyway.
+            // total. A failure on the last try fails the update connection.
             int[] timeoutsInMs = new int[] { 0, 3000, 6000, 12000 };
             foreach (int timeoutInMs in timeoutsInMs)
             {
@@ -172,6 +171,7 @@ namespace ValteLin
                 Trace.WriteLine(string.Format("resultCode: {0}", returnCode));
                 if (returnCode == KBusFlasherTypes.ReturnCode.KBF_SUCCESS) break;
             }
+            if (returnCode != KBusFlasherTypes.ReturnCode.KBF_SUCCESS) return false;
             returnCode = KbusFlasher.KBF_MakeResetGoToBootloader();
             if (returnCode != KBusFlasherTypes.ReturnCode.KBF_SUCCESS)
             {

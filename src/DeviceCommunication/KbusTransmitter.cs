@@ -87,6 +87,7 @@ namespace Landezo.DeviceCommunication
         /// </summary>
         public ComKbusTransmitter(string comPortName, bool disconnectOnError) : base(comPortName)
         {
+            PortName = comPortName;
             KbusHidFactory.DisconnectOnError = disconnectOnError;
             if (!ComConnect())
             {
@@ -94,6 +95,8 @@ namespace Landezo.DeviceCommunication
                 throw new IOException("Cannot open " + comPortName);
             }
         }
+
+        public string PortName { get; }
 
         public bool ComConnect()
         {

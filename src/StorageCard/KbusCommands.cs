@@ -2,9 +2,8 @@ using System;
 
 namespace ValteLin.StorageCard {
     /// <summary>
-    /// Page and sector access to the card on its kbus handle. A page is longer than the 255 bytes
-    /// the transmission queue carries, so the commands go straight to Kbus_u32Command. Slot and
-    /// indices are chosen.
+    /// Page and sector access to the card on the kbus handle HidDevice opened, straight through
+    /// Kbus_u32Command. Slot and indices are chosen.
     /// </summary>
     internal class KbusCommands {
         private const ushort SLOT_CARD          = 32;

@@ -200,10 +200,10 @@ static uint32_t command(conn *c, uint16_t slot, uint16_t index, uint16_t access,
             if (*n >= 0) return KBUS_SUCCESS;
             *n = 0;
             return KBUS_ERROR_UNKNOWN_SLOT_INDEX;
-        case 18: /* IdentBlockOfPDA */
+        case 18: /* IdentBlockOfPDA; an empty ident file is a part that does not answer */
             if (inLen < 3) return KBUS_ERROR_INVALID_PARAMETER;
             *n = ident(c->dev, in[0], in[1], in[2], rep);
-            return KBUS_SUCCESS;
+            return *n ? KBUS_SUCCESS : KBUS_ERROR_READ_FRAME_TIMEOUT;
         case 32: /* BootloaderIdentBlockOld */
             *n = ident(c->dev, 0, 0, 0, rep);
             return KBUS_SUCCESS;

@@ -45,6 +45,28 @@ namespace ValteLin.Tests
         }
 
         [Fact]
+        public void ComScanEndsAtPartThatDoesNotAnswerAndConnectFollowsThePort()
+        {
+            var com = Device("COM5");
+            Part(com, "0_0_0", Ident("00004000", "010000", "11"));
+            Part(com, "0_0_1", Ident("00004000", "010100", "12"));
+            Part(com, "0_0_2", new byte[0]);
+            var a405 = Type<StratosA405DeviceType>();
+            Select(a405, "COM5");
+            WaitForStep("DeviceSelected");
+            Assert.Equal(new[] { "000", "001" }, Model.SelectedDevice.Firmwares.Select(f => f.Pta.ByteString));
+
+            // After a connect that failed on one port, the next connect talks to its own port.
+            Select(a405);
+            Device("COM8");
+            Assert.Null(ComDevice.Connect("COM8", a405));
+            var device = ComDevice.Connect("COM5", a405);
+            Assert.EndsWith("COM5", device.DeviceName);
+            Assert.False(device.Discover());
+            Assert.Equal(2, device.Firmwares.Count);
+        }
+
+        [Fact]
         public void FindsMemoRailDeviceWithBootloaderAndMainware()
         {
             var com = Device("COM6");

@@ -122,6 +122,27 @@ namespace ValteLin.Tests
             Assert.Equal(FirmwareUpgradeModel.ErrorState.NoError, Model.ErrorId);
         }
 
+        [Fact]
+        public void UpdateOfUnpluggedUsbDeviceFails()
+        {
+            var usb = Device("USB1", "vid=0x10C4 pid=0xEA80 product=904_PH serial=P1 manufacturer=Test");
+            var portavo = Type<Portavo904DeviceType>();
+            Part(usb, "0_0_0", portavo.FallbackIdentBlock);
+            Part(usb, "0_0_1", Ident("002100", "010500", "8"));
+            Select(portavo);
+            WaitFor(() => Model.CurrentStep == "DeviceSelected" && Model.SelectedDevice != null, "device");
+            Model.LoadFileAndSetDeviceType(Hex("904.hex", portavo.FallbackUpdateInfo.IdentBlockAdr, Ident("002100", "020000", "9")));
+            WaitForStep("ReadyForUpdate");
+
+            // Unplugged after the search, while the flasher still holds a device of an earlier run.
+            File.Delete(Path.Combine(usb, "hid.txt"));
+            var com = Device("COM5");
+            KbusFlasher.KBF_OpenRSDevice(5, 19200, -1, -1);
+            Model.LetsGo = true;
+            WaitFor(() => Model.CurrentStep == "FailedUpdate", "failed update", 5000);
+            Assert.False(File.Exists(Path.Combine(com, "image_0_0_1.bin")));
+        }
+
         /// <summary>
         /// The update/repair card in CARD1; subType 2 makes it an R-card.
         /// </summary>
