@@ -142,6 +142,10 @@ namespace ValteLin
             foreach (string cultureTag in new[] { "de-DE", "en-US" })
                 LoadDictionary(cultureTag);
 
+            // The OS culture is used if a dictionary is registered for it, otherwise en-US; a
+            // saved choice read below takes its place.
+            LanguageContext.Instance.Culture = LanguageDictionary.Null != LanguageDictionary.GetDictionary(CultureInfo.CurrentCulture) ? CultureInfo.CurrentCulture : CultureInfo.GetCultureInfoByIetfLanguageTag("en-US");
+
             string cultureTagLoaded = null;
             try
             {
@@ -163,10 +167,6 @@ namespace ValteLin
                     Trace.TraceError(exc.Message);
                 }
             }
-
-            // This line runs after the saved choice and always overwrites it. The OS culture is
-            // used if a dictionary is registered for it, otherwise en-US.
-            LanguageContext.Instance.Culture = LanguageDictionary.Null != LanguageDictionary.GetDictionary(CultureInfo.CurrentCulture) ? CultureInfo.CurrentCulture : CultureInfo.GetCultureInfoByIetfLanguageTag("en-US");
 
             // OverrideMetadata may be called only once per type. This method must therefore run
             // only once per process.

@@ -29,7 +29,8 @@ namespace ValteLin
             Dictionary<String, FirmwareRow> fwRows = new Dictionary<string, FirmwareRow>();
             foreach (FirmwareDefinition fd in FirmwareUpgradeModel.Instance.SelectedDevice.Firmwares)
             {
-                if (fd == null || fd.Pta == null)
+                // A second firmware at the same PTA gets no row of its own.
+                if (fd == null || fd.Pta == null || fwRows.ContainsKey(fd.Pta.ByteString))
                 {
                     continue;
                 }
@@ -77,8 +78,6 @@ namespace ValteLin
                     VersionNew = null
                 };
                 FirmwaresPanel.Children.Add(fwRow);
-                // Keyed by PTA byte string, so two firmwares with the same PTA make Add throw
-                // after the first row is already on the panel.
                 fwRows.Add(fd.Pta.ByteString, fwRow);
             }
             Dictionary<String, UpdateFile> selectedRows = new Dictionary<String, UpdateFile>();
@@ -102,11 +101,11 @@ namespace ValteLin
                     {
                         if (uf.Pta == null)
                         { }
-                        else if (row.Value.SoftwareType == uf.SubTypeName || row.Value.PtaString == uf.Pta.ByteString)
+                        else if ((row.Value.SoftwareType == uf.SubTypeName || row.Value.PtaString == uf.Pta.ByteString) && !selectedRows.ContainsKey(row.Value.Pta.ByteString))
                         {
                             // The file takes the matched row's PTA. Rows already claimed by an
                             // earlier file are passed over, so each file lands on the first free
-                            // matching row.
+                            // matching row, and on none when all are claimed.
                             updatePta = uf.Pta = row.Value.Pta;
                             if (!selectedRows.ContainsKey(updatePta.ByteString))
                             {
@@ -124,9 +123,7 @@ namespace ValteLin
                 if (fwRow != null)
                 {
                     fwRow.UpdateFile = uf;
-                    // Build number is always bracketed here, e.g. version "2.0" and build "15"
-                    // give "2.0 (15)".
-                    fwRow.VersionNew = uf.Version + " (" + uf.BuildNumber + ")";
+                    fwRow.VersionNew = uf.Version + (uf.BuildNumber != null ? " (" + uf.BuildNumber + ")" : null);
                     fwRow.File = uf.FileName;
                     uf.Pta = updatePta;
                     // Only the first file per PTA is kept in the selection, but a later file for

@@ -510,11 +510,13 @@ namespace ValteLin.Models
                     catch (OutOfMemoryException ex)
                     {
                         Trace.TraceError(ex.ToString());
+                        _updateStatusTimer.Stop();
                         return false;
                     }
                     catch (IOException ex)
                     {
                         Trace.TraceError(ex.ToString());
+                        _updateStatusTimer.Stop();
                         return false;
                     }
                 }
@@ -560,6 +562,7 @@ namespace ValteLin.Models
                         if (SelectedDevice.GetFirmwareForPta(new Pta(file.Pta.P, file.Pta.T, 0)).IdentInfoBlock == null)
                         {
                             Trace.TraceError("Cannot start update, because Ident not available from Boot PTA.");
+                            _updateStatusTimer.Stop();
                             return false;
                         }
                         IB = SelectedDevice.GetFirmwareForPta(new Pta(file.Pta.P, file.Pta.T, 0)).IdentInfoBlock;
@@ -574,6 +577,7 @@ namespace ValteLin.Models
                     if (IB == null)
                     {
                         Trace.TraceError("Cannot start update, because Ident not available.");
+                        _updateStatusTimer.Stop();
                         return false;
                     }
 
@@ -613,9 +617,11 @@ namespace ValteLin.Models
                     }
 
                     byte[] response = new byte[100];
-                    // Each file sends its own PTA before its own flash start, in this order.
-                    KbusFlasher.KBF_KBusWritePTA(file.Pta.P, file.Pta.T, file.Pta.A, response);
-                    returnCode = KbusFlasher.KBF_StartFlashUpdate(0);
+                    // Each file sends its own PTA before its own flash start, which runs only once the
+                    // PTA is taken.
+                    returnCode = KbusFlasher.KBF_KBusWritePTA(file.Pta.P, file.Pta.T, file.Pta.A, response);
+                    if (returnCode == ReturnCode.KBF_OK)
+                        returnCode = KbusFlasher.KBF_StartFlashUpdate(0);
 
                     if (returnCode != ReturnCode.KBF_OK)
                     {
@@ -645,82 +651,87 @@ namespace ValteLin.Models
             IsFileLoading = true;
 
 
-            SelectedMainwareFile = new UpdateFile
+            try
             {
-                DeviceTypeId = "",
-                FilePath = path,
-                Pta = new Utils.Pta(0, 0, 1),// in case of mainware PTA is always 0.0.1
-                Version = null,
-                BuildNumber = null,
-                SubTypeName = null,
-                IsValid = false
-            };
-            UpdateFileOrArchiveFileName = SelectedMainwareFile.FileName;
-
-
-
-            // Only types from DeviceTypeList are tried, so the permitted-types setting applies
-            // unless a debugger is attached. The first type whose fallback blocks load the file
-            // and whose main id matches wins.
-            foreach (AbstractDeviceType devicetype in DeviceTypeList)
-            {
-                if (devicetype is Portavo902DeviceType)
-                    continue; // too old, sdoes not support this way of detection
-
-                byte[] load_result = new byte[80];
-                if (devicetype.FallbackIdentBlock == null || devicetype.FallbackUpdateInfoBlock == null)
-                {
-                    continue; // We dont'have all the info needed for detection, device uses not yet supported method to provide version
-                }
-                ReturnCode rc = KbusFlasher.KBF_SetUpdateInfo(devicetype.IdentVersion,
-                                                              devicetype.FallbackIdentBlock, devicetype.FallbackUpdateInfoBlock);
-
-                if (rc != ReturnCode.KBF_OK)
-                {
-                    Trace.TraceInformation("KBF_SetUpdateInfo failed, returnCode : {0}", rc);
-                    continue;
-                }
-
-                rc = KbusFlasher.KBF_LoadHexFile(new System.Text.StringBuilder(string.Copy(path)),
-                                                     load_result);
-
-                if (rc != ReturnCode.KBF_OK && rc != ReturnCode.KBF_UNKOWN_SUCCESS)
-                {
-                    Trace.TraceInformation("{0}: KBF_LoadHexFile NOK, returnCode : {1}", devicetype.DeviceTypeName, rc);
-                    continue;
-                }
-
-                // load OK, build result
-                KbusCommandResult kcres = KbusCommandExecutor.BuildKbusCommandResult(load_result,
-                    devicetype.IdentVersion == 0 ? "BootloaderIdentBlockOld" : "IdentBlockOfPDA");
-
-                string fileDeviceId = kcres.GetValueAsAscii("DeviceType");
-
-                if (!AbstractDevice.CheckMainDeviceType(fileDeviceId, devicetype.MainDeviceTypeId))
-                {
-                    continue; // not my device type
-                }
-
-                SelectedDeviceType = devicetype;
-
                 SelectedMainwareFile = new UpdateFile
                 {
-                    DeviceTypeId = fileDeviceId,
+                    DeviceTypeId = "",
                     FilePath = path,
                     Pta = new Utils.Pta(0, 0, 1),// in case of mainware PTA is always 0.0.1
-                    Version = kcres.GetValueAsVersion("FirmwareVersion"),
-                    BuildNumber = kcres.GetValueAsVersion("BuildNumber").Trim(),
-                    SubTypeName = SelectedDeviceType.GetSubTypeName(kcres.GetValueAsAscii("DeviceType")),
-                    IsValid = true
+                    Version = null,
+                    BuildNumber = null,
+                    SubTypeName = null,
+                    IsValid = false
                 };
                 UpdateFileOrArchiveFileName = SelectedMainwareFile.FileName;
 
-                // The handler then validates the new file against the chosen device.
-                _step = Step.FileValidateRunning;
-                break;
-            }
 
-            IsFileLoading = false;
+
+                // Only types from DeviceTypeList are tried, so the permitted-types setting applies
+                // unless a debugger is attached. The first type whose fallback blocks load the file
+                // and whose main id matches wins.
+                foreach (AbstractDeviceType devicetype in DeviceTypeList)
+                {
+                    if (devicetype is Portavo902DeviceType)
+                        continue; // too old, sdoes not support this way of detection
+
+                    byte[] load_result = new byte[80];
+                    if (devicetype.FallbackIdentBlock == null || devicetype.FallbackUpdateInfoBlock == null)
+                    {
+                        continue; // We dont'have all the info needed for detection, device uses not yet supported method to provide version
+                    }
+                    ReturnCode rc = KbusFlasher.KBF_SetUpdateInfo(devicetype.IdentVersion,
+                                                                  devicetype.FallbackIdentBlock, devicetype.FallbackUpdateInfoBlock);
+
+                    if (rc != ReturnCode.KBF_OK)
+                    {
+                        Trace.TraceInformation("KBF_SetUpdateInfo failed, returnCode : {0}", rc);
+                        continue;
+                    }
+
+                    rc = KbusFlasher.KBF_LoadHexFile(new System.Text.StringBuilder(string.Copy(path)),
+                                                         load_result);
+
+                    if (rc != ReturnCode.KBF_OK && rc != ReturnCode.KBF_UNKOWN_SUCCESS)
+                    {
+                        Trace.TraceInformation("{0}: KBF_LoadHexFile NOK, returnCode : {1}", devicetype.DeviceTypeName, rc);
+                        continue;
+                    }
+
+                    // load OK, build result
+                    KbusCommandResult kcres = KbusCommandExecutor.BuildKbusCommandResult(load_result,
+                        devicetype.IdentVersion == 0 ? "BootloaderIdentBlockOld" : "IdentBlockOfPDA");
+
+                    string fileDeviceId = kcres.GetValueAsAscii("DeviceType");
+
+                    if (!AbstractDevice.CheckMainDeviceType(fileDeviceId, devicetype.MainDeviceTypeId))
+                    {
+                        continue; // not my device type
+                    }
+
+                    SelectedDeviceType = devicetype;
+
+                    SelectedMainwareFile = new UpdateFile
+                    {
+                        DeviceTypeId = fileDeviceId,
+                        FilePath = path,
+                        Pta = new Utils.Pta(0, 0, 1),// in case of mainware PTA is always 0.0.1
+                        Version = kcres.GetValueAsVersion("FirmwareVersion"),
+                        BuildNumber = kcres.GetValueAsVersion("BuildNumber").Trim(),
+                        SubTypeName = SelectedDeviceType.GetSubTypeName(kcres.GetValueAsAscii("DeviceType")),
+                        IsValid = true
+                    };
+                    UpdateFileOrArchiveFileName = SelectedMainwareFile.FileName;
+
+                    // The handler then validates the new file against the chosen device.
+                    _step = Step.FileValidateRunning;
+                    break;
+                }
+            }
+            finally
+            {
+                IsFileLoading = false;
+            }
         }
 
 
@@ -753,7 +764,7 @@ namespace ValteLin.Models
                         DateTime tStart = DateTime.Now;
                         ComDevice device = ComDevice.Connect(SelectedComPort.Name, SelectedDeviceType);
                         TimeSpan timeConnect = DateTime.Now - tStart;
-                        Trace.TraceInformation("Connect time spent: {0}", timeConnect.Milliseconds.ToString());
+                        Trace.TraceInformation("Connect time spent: {0}", timeConnect.TotalMilliseconds.ToString());
 
 
                         // No device answered; the handler stays in SearchRunning and tries again.
@@ -952,7 +963,8 @@ namespace ValteLin.Models
         /// <summary>
         /// A mainware not yet validated is reloaded and replaced by the LoadFiles result. A null
         /// result or an invalid file stops the check, the latter with WrongFile. A sub type
-        /// mismatch asks the user. Each ticked file that is invalid sets WrongFile.
+        /// mismatch asks the user. The first ticked file that is invalid sets WrongFile and fails
+        /// the check.
         /// </summary>
         bool CheckFileValidation()
         {
@@ -1008,7 +1020,8 @@ namespace ValteLin.Models
 
                 if (!file.IsValidated)
                 {
-                    LoadFiles(new string[1] { file.FilePath });
+                    // Card files are loaded in place; other files take the loaded file's validity.
+                    file.IsValid = LoadFiles(new string[1] { file.FilePath })[0]?.IsValid ?? file.IsValid;
                     file.IsValidated = true;
                 }
 
@@ -1017,7 +1030,7 @@ namespace ValteLin.Models
                 {
                     ErrorId = ErrorState.WrongFile;
                     anyValidFiles = false;
-                    continue;
+                    break;
                 }
             }
 
@@ -1124,8 +1137,7 @@ namespace ValteLin.Models
 
                             if (SelectedDevice == null)
                                 _step = Step.ReadyForSearch;
-
-                            if (CheckFileValidation())
+                            else if (CheckFileValidation())
                             {
                                 ErrorId = ErrorState.NoError;
                                 _step = Step.ReadyForUpdate;

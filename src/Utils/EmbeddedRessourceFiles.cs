@@ -55,11 +55,13 @@ namespace ValteLin.Utils
             var thisExe = Assembly.GetEntryAssembly();
             var resourceName = "ValteLin.DLLs." + name + ".dll";
 
-            var stream = thisExe.GetManifestResourceStream(resourceName);
-            if (stream == null) return null;
+            using (var stream = thisExe.GetManifestResourceStream(resourceName))
+            {
+                if (stream == null) return null;
 
-            var block = new BinaryReader(stream).ReadBytes((int) stream.Length);
-            return Assembly.Load(block);
+                var block = new BinaryReader(stream).ReadBytes((int) stream.Length);
+                return Assembly.Load(block);
+            }
         }
     }
 }

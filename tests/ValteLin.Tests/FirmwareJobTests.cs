@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using ValteLin.DeviceTypes;
 using ValteLin.Models;
 using ValteLin.Properties;
@@ -53,6 +54,9 @@ namespace ValteLin.Tests
             Assert.Equal("131", file.BuildNumber);
             Assert.Equal("BASE", file.SubTypeName);
             Assert.Equal("base.hex", Model.UpdateFileOrArchiveFileName);
+            // With no device found yet, the file waits for the search.
+            Thread.Sleep(500);
+            Assert.Equal("ReadyForSearch", Model.CurrentStep);
 
             // Old ident layout of IdentVersion 0.
             var memoRail = Type<MemoRailAnalogDeviceType>();
@@ -83,6 +87,16 @@ namespace ValteLin.Tests
             Model.DoFileLoad = true;
             WaitFor(() => Model.ErrorId == FirmwareUpgradeModel.ErrorState.WrongFile, "WrongFile");
             Assert.False(Model.SelectedMainwareFile.IsValid);
+
+            // A ticked file that does not fit fails the check, whatever fits after it.
+            Model.SelectedMainwareFile = null;
+            var files = Model.LoadFiles(new[] { Hex("a451.hex", 0x106000, Ident("00010001", "010000", "1")), Hex("base.hex", 0x106000, Ident("00004888", "020000", "21")) });
+            foreach (var file in files)
+                file.IsSelected = true;
+            Model.SelectedFiles = files.ToList();
+            Thread.Sleep(500);
+            Assert.Equal("DeviceSelected", Model.CurrentStep);
+            Assert.Equal(FirmwareUpgradeModel.ErrorState.WrongFile, Model.ErrorId);
         }
 
         [Fact]
