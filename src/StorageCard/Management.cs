@@ -251,15 +251,18 @@ namespace ValteLin.StorageCard {
         }
 
         /// <summary>
-        /// Decodes into a new temp file and points the update file at it. On failure the exception
-        /// is thrown before lcr_Free runs.
+        /// Decodes into a new temp file and points the update file at it. lcr_Free runs before a
+        /// failure is thrown, and the temp file is deleted then.
         /// </summary>
         public static void DecodeFile( string filePath, StorageCardUpdateFile updFile ){
             updFile.FilePath    = Path.GetTempFileName();
             LibCrypt.ReturnCode temp = LibCrypt.lcr_u32InitLib( LibCrypt.au32Bucket );
             temp = LibCrypt.lcr_u32DecodeFile( LibCrypt.GetNextToken(), filePath, updFile.FilePath );
-            if ( temp != LibCrypt.ReturnCode.LCR_OK ) throw new FileFormatException( "Decode LCR-file failed" );
             LibCrypt.lcr_Free();
+            if ( temp != LibCrypt.ReturnCode.LCR_OK ) {
+                File.Delete( updFile.FilePath );
+                throw new FileFormatException( "Decode LCR-file failed" );
+            }
         }
 
         /// <summary>
@@ -280,7 +283,7 @@ namespace ValteLin.StorageCard {
 
         /// <summary>
         /// File layout is an 80-byte ident block followed by the payload. A file shorter than 80
-        /// bytes makes the payload length negative and throws outside the IOException catch.
+        /// bytes makes the payload length negative, which is caught like a read error.
         /// </summary>
         public static StorageCardUpdateFile LoadBinx( string filePath, StorageCardUpdateFile updateFile ) {
             if ( updateFile == null ) updateFile = new StorageCardUpdateFile();
@@ -294,7 +297,7 @@ namespace ValteLin.StorageCard {
                 Array.Copy( fileData, updateFile.IdentInfoBlock, updateFile.IdentInfoBlock.Length );
                 Array.Copy( fileData, updateFile.IdentInfoBlock.Length, updateFile.BinData, 0, fileData.Length - updateFile.IdentInfoBlock.Length );
         
-            } catch ( IOException ) {
+            } catch ( Exception e ) when ( e is IOException || e is OverflowException ) {
                 // A read error does not throw here; it returns the file marked as validated and
                 // invalid so the caller can show that state.
                 updateFile.IsValidated  = true;
@@ -345,7 +348,12 @@ namespace ValteLin.StorageCard {
                 updateFile.IsValidated      = true;
                 updateFile.IsValid          = false;
                 return updateFile;
-            } 
+            } finally {
+                File.Delete( identBlockFileName );
+                File.Delete( binFileName );
+                File.Delete( identBlockFileName.Replace( "_IdentBlock.bin", ".tmp" ) );
+                File.Delete( binFileName.Replace( "_Data.bin", ".tmp" ) );
+            }
             identInfo = updateFile.IdentInfoBlock.BytesToIdentInfo();
 
             updateFile.FilePath             = zipFilePath;
@@ -433,9 +441,9 @@ namespace ValteLin.StorageCard {
         }
         
         /// <summary>
-        /// Order of steps: the image data goes to flash first and the TOC is written after it, so a
-        /// failure partway leaves no TOC entry pointing at a half-written image. On an R-card the
-        /// new entry carries the auto-install flag.
+        /// Order of steps: the image data goes to flash first and the TOC is written after it; a
+        /// failure while copying takes the new entry out of the TOC again, so no TOC entry points
+        /// at a half-written image. On an R-card the new entry carries the auto-install flag.
         /// </summary>
         public void StoreFile(StorageCardUpdateFile updateFile) {
             if ( updateFile == null ) return;
@@ -449,7 +457,12 @@ namespace ValteLin.StorageCard {
             else
                 newEntry = toc.Add( updateFile.Type, startIndex, (uint) updateFile.Size, updateFile.UpdateInfoBlock, updateFile.IdentInfoBlock );
             if ( newEntry != null ) {
-                CopyToCard( startIndex, updateFile.BinData, updateFile.Size );
+                try {
+                    CopyToCard( startIndex, updateFile.BinData, updateFile.Size );
+                } catch ( IOException ) {
+                    toc.Entries.Remove( newEntry );
+                    throw;
+                }
                 WriteTOC();
                 updateFile.TOCentry = newEntry;
                 _FwInfos.Add( updateFile );
@@ -481,9 +494,9 @@ namespace ValteLin.StorageCard {
 
             Trace.AutoFlush = true;
             Trace.TraceInformation("Erase sectors... ");
-            // The end sector holds start plus length, so when the image ends exactly on a boundary
-            // the sector after it is erased too.
-            for ( uint secNo = FlashInfo.Adr2SectorNo( startAddress ); secNo <= FlashInfo.Adr2SectorNo( startAddress + (uint) binDataLength ); secNo++ ) {                
+            // The end sector holds the image's last byte, so an image ending exactly on a boundary
+            // leaves the sector after it alone.
+            for ( uint secNo = FlashInfo.Adr2SectorNo( startAddress ); secNo <= FlashInfo.Adr2SectorNo( startAddress + (uint) binDataLength - 1 ); secNo++ ) {                
                 KbusTypes.KbusReturnCodes temp = this._cmd.EraseSector( (uint) secNo );
                 if ( temp != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
                     Trace.TraceError( "Erase sector {0} failed.", secNo );
@@ -566,7 +579,7 @@ namespace ValteLin.StorageCard {
                 uint startIndex = FindFreeSpace( hexfile.Size );
                 if ( startIndex == UInt32.MaxValue ) return;
                 startIndex += step*FlashInfo.PagesPerSectorCount*FlashInfo.BytesPerPageCount;
-                toc.Add( hexfile.TOCentry.EntryType, startIndex, (uint) hexfile.Size, hexfile.UpdateInfoBlock, hexfile.IdentInfoBlock );
+                toc.Add( hexfile.Type, startIndex, (uint) hexfile.Size, hexfile.UpdateInfoBlock, hexfile.IdentInfoBlock );
                 WriteTOC();
                 CopyToCard( startIndex, hexfile.BinData, hexfile.Size );
             }

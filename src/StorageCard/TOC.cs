@@ -70,15 +70,15 @@ namespace ValteLin.StorageCard {
         #region Serialize
 
         /// <summary>
-        /// Walks entries, each starting with its own length. It stops on length 0 or when the entry
-        /// would run past the buffer. With 0xFFFF, as in erased flash, the tail check stops the
-        /// walk.
+        /// Walks entries, each starting with its own length. It stops on length 0, when less than a
+        /// header is left or when the entry would run past the buffer. With 0xFFFF, as in erased
+        /// flash, the tail check stops the walk.
         /// </summary>
         private void DeSerialize( Byte[] arrBytes ) {
             this.TOCData        = new List<TOCEntryBase>();
             ushort entrySize    = (ushort) Marshal.SizeOf( typeof( TOCEntryBase ) );
             ushort len          = 0;
-            for ( int i = 0; i < arrBytes.Length; i += len ) {
+            for ( int i = 0; i + entrySize <= arrBytes.Length; i += len ) {
                 len = BitConverter.ToUInt16( arrBytes, i );
                 // Guards the copy in ReadEntry; a truncated last entry is dropped.
                 if ( arrBytes.Length - i < len ) return;
@@ -120,23 +120,25 @@ namespace ValteLin.StorageCard {
         }
 
         /// <summary>
-        /// Writes exactly EntryLength bytes per entry. An entry whose length is shorter than its
-        /// marshaled struct would overflow the buffer, so Add sets the length to the struct size.
+        /// Writes exactly EntryLength bytes per entry: an entry shorter than its marshaled struct is
+        /// cut to that length, a longer one is padded with zero bytes. Types other than 1 are
+        /// written as zipx entries, as DeSerialize reads them.
         /// </summary>
         private Byte[] Serialize() {
             List<byte> buffer = new List<Byte>();
             foreach ( TOCEntryBase entry in TOCData ) {
                 ushort          length  = (ushort) entry.EntryLength;
+                int             size    = Marshal.SizeOf( entry );
                 Byte[]          data    = new Byte[length];
-                IntPtr          entryPtr = Marshal.AllocHGlobal( length );
+                IntPtr          entryPtr = Marshal.AllocHGlobal( size );
                 
                 if ( entry.EntryType == ENTRY_TYPE_HEX ) {
                     Marshal.StructureToPtr( (TOCEntryHex) entry, entryPtr, true );
-                } else if ( entry.EntryType == ENTRY_TYPE_ZIPX ) {
+                } else {
                     Marshal.StructureToPtr( (TOCEntryZipx) entry, entryPtr, true );
                 }
                 
-                Marshal.Copy( entryPtr, data, 0, length );
+                Marshal.Copy( entryPtr, data, 0, Math.Min( length, size ) );
                 Marshal.FreeHGlobal( entryPtr );
                 buffer.AddRange( data );
             }

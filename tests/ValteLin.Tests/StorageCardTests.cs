@@ -1,6 +1,9 @@
+using System.IO;
 using System.Linq;
+using ValteLin.DeviceTypes;
 using ValteLin.StorageCard;
 using Xunit;
+using static ValteLin.Tests.TestData;
 
 namespace ValteLin.Tests
 {
@@ -32,6 +35,38 @@ namespace ValteLin.Tests
             Assert.Equal(ident, zipx.IdentInfoBlock);
 
             Assert.Empty(new TOC { Bytes = new byte[100] }.Entries);
+
+            // An entry shorter than its struct is written back at its own length.
+            var header = new byte[] { 12, 0, TOC.ENTRY_TYPE_HEX, TOC.DATA_TYPE_HEX, 0, 0x30, 0, 0, 0, 1, 0, 0 };
+            Assert.Equal(header, new TOC { Bytes = header }.Bytes);
+        }
+
+        [Fact]
+        public void StoringLeavesOtherImagesAndNoFailedEntry()
+        {
+            NewBus();
+            var card = Path.Combine(Device("CARD1", "vid=0x2447 pid=0x0007 product=UCard serial=C1"), "card.bin");
+            Select(Type<UCardDeviceType>());
+            WaitFor(() => Model.CurrentStep == "DeviceSelected" && Model.StorageCardManagement != null, "card");
+            var management = Model.StorageCardManagement;
+            StorageCardUpdateFile Load(int size) => Management.LoadFileHex(Hex("f.hex", 0xFFFE0000, Ident("00101001", "010000", "1"), size), null);
+
+            // b follows a; c, exactly one sector long, takes a's place right before b.
+            management.StoreFile(Load(1000));
+            var b = Load(1000);
+            management.StoreFile(b);
+            management.DeleteFromTOC(management.FwInfos[0]);
+            management.WriteTOC();
+            management.StoreFile(Load(4096 - 80));
+            Assert.Equal(b.BinData.Take(b.Size), File.ReadAllBytes(card).Skip(b.StartAddress).Take(b.Size));
+
+            // The card is gone while storing: the entry does not reach the TOC.
+            File.Move(card, card + ".off");
+            Assert.Throws<IOException>(() => management.StoreFile(Load(1000)));
+            File.Move(card + ".off", card);
+            management.WriteTOC();
+            management.ReadTOC();
+            Assert.Equal(2, management.FwInfos.Count);
         }
     }
 }
