@@ -340,6 +340,7 @@ namespace ValteLin.StorageCard {
                     zip.ExtractFile( entry, binFileName );
                 }
             }
+            zip.Close();
             IdentInfo identInfo;
             try {
                 updateFile.BinData          = File.ReadAllBytes( binFileName );

@@ -34,5 +34,10 @@ namespace DevCom
                 source.CopyTo(target);
             return true;
         }
+
+        public void Close()
+        {
+            _archive.Dispose();
+        }
     }
 }

@@ -196,6 +196,8 @@ namespace ValteLin.Tests
             Model.SelectedFiles = paths.Select(p => (UpdateFile)new StorageCardUpdateFile { FilePath = p }).ToList();
             Model.LoadFiles(paths);
             WaitForStep("ReadyForUpdate");
+            // The archive is read and released.
+            File.Open(zip, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             Model.LetsGo = true;
             WaitForStep("UpdateCompleted");
 
