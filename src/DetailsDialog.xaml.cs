@@ -101,14 +101,14 @@ namespace ValteLin
                     {
                         if (uf.Pta == null)
                         { }
-                        else if ((row.Value.SoftwareType == uf.SubTypeName || row.Value.PtaString == uf.Pta.ByteString) && !selectedRows.ContainsKey(row.Value.Pta.ByteString))
+                        else if (row.Value.SoftwareType == uf.SubTypeName || row.Value.PtaString == uf.Pta.ByteString)
                         {
                             // The file takes the matched row's PTA. Rows already claimed by an
                             // earlier file are passed over, so each file lands on the first free
                             // matching row, and on none when all are claimed.
-                            updatePta = uf.Pta = row.Value.Pta;
-                            if (!selectedRows.ContainsKey(updatePta.ByteString))
+                            if (!selectedRows.ContainsKey(row.Value.Pta.ByteString))
                             {
+                                updatePta = uf.Pta = row.Value.Pta;
                                 selectedRows.Add(updatePta.ByteString, uf);
                                 break;
                             }
