@@ -74,9 +74,8 @@ namespace ValteLin
 
             // MMC/SD-Karte antwortet mit Kennung "HID"
             // Device claimen PID #3
-            uint tmpHandle = KbusHidFactory.Kbus_u32Open(selectedUsbPath, 3);
-            // uint.MaxValue means the open failed.
-            if (tmpHandle == uint.MaxValue) return null;
+            uint tmpHandle = KbusHidFactory.Kbus_u32Open(selectedUsbPath, KbusHidFactory.KBUS_DEVICE_COMMUNICATION_TYPE_HID);
+            if (tmpHandle == KbusHidFactory.DEVICE_HANDLE_INVALID) return null;
 
             // Card type detection must come before reading the TOC.
             ret.Management = new StorageCard.Management(tmpHandle);

@@ -180,7 +180,7 @@ namespace ValteLin
         /// One flag per handle slot, so at most 10 handles can be handed out at once; index is the
         /// slot number.
         /// </summary>
-        private static readonly bool[] UsedHandes = new bool[10];
+        private static readonly bool[] UsedHandles = new bool[10];
         private static readonly Dictionary<string, HidConnectionInfo> CommonList = new Dictionary<string, HidConnectionInfo>();
         public static bool DisconnectOnError = true;
 
@@ -190,16 +190,16 @@ namespace ValteLin
         /// </summary>
         internal static byte GetNextUsbHandle()
         {
-            for (byte i = 0; i < UsedHandes.Length; i++)
+            for (byte i = 0; i < UsedHandles.Length; i++)
             {
-                if (!UsedHandes[i])
+                if (!UsedHandles[i])
                 {
-                    UsedHandes[i] = true;
+                    UsedHandles[i] = true;
                     Trace.TraceInformation("Alloc Handle: " + i);
                     return i;
                 }
             }
-            Trace.TraceError($"Maximum of {UsedHandes.Length} Kbus handles exceeded.");
+            Trace.TraceError($"Maximum of {UsedHandles.Length} Kbus handles exceeded.");
             return 255;
         }
 
@@ -209,7 +209,7 @@ namespace ValteLin
         /// </summary>
         internal static void FreeUsedHandle(uint handle)
         {
-            UsedHandes[handle] = false;
+            UsedHandles[handle] = false;
             Trace.TraceInformation("Free Handle: " + handle);
         }
 
@@ -286,7 +286,7 @@ namespace ValteLin
             var inParms = eventArgs.Work.InParms;
             var access = (byte)(eventArgs.Work.WriteAccess ? 1 : 0);
             ushort realLength;
-            var customtemp = false;
+            var customAccess = false;
             // Both buffers hold 500 bytes. Input longer than that would overflow the copy below,
             // and the device reply is capped at the receive buffer length.
             var dataBuffer = new byte[500];
@@ -297,8 +297,8 @@ namespace ValteLin
             if (slot == DISCONNECT_KEY && index == DISCONNECT_KEY)
             {
                 Trace.WriteLine(string.Format("disconnect from handle {0}, path: {1}, Thread: {2}", handle, path, Thread.CurrentThread.ManagedThreadId));
-                Kbus_Close((uint)handle);
-                FreeUsedHandle((uint)handle);
+                Kbus_Close(handle);
+                FreeUsedHandle(handle);
                 return;
             }
             if (slot == CONNECT_KEY && index == CONNECT_KEY)
@@ -313,9 +313,9 @@ namespace ValteLin
                 }
                 else
                 {//device connected
-                    Trace.WriteLine(string.Format("Trying Upshift to high-speed"));
+                    Trace.WriteLine("Trying Upshift to high-speed");
                     //Upshift to high speed
-                    dataBuffer = BitConverter.GetBytes(100000);
+                    dataBuffer = BitConverter.GetBytes((int)KbusTypes.KbusSpeeds.HIGH_SPEED);
                     // Asks the device to switch to 100000 baud by writing the value to slot 1,
                     // index 200. The read that follows checks whether the switch was taken.
                     var upshiftRet = Kbus_u32Command(handle, KBUS_STARTUP_ADDRESS, 0x01, 200, KBUS_ACCESS_WRITE, dataBuffer, (ushort)dataBuffer.Length, dataBufferReceived, (ushort)dataBufferReceived.Length, sizeBufferReceived);
@@ -323,14 +323,12 @@ namespace ValteLin
                      upshiftRet = Kbus_u32Command(handle, KBUS_STARTUP_ADDRESS, 0x01, 200, KBUS_ACCESS_READ, dataBuffer, 0, dataBufferReceived, (ushort)dataBufferReceived.Length, sizeBufferReceived);
                     // The baud rate the device answers at low speed; 0 when it does not answer.
                     int reduced =BitConverter.ToInt32(dataBufferReceived,0);
-                    // A positive value or an unknown-slot error (1010) keeps low speed. Any other
+                    // A positive value or an unknown-slot error keeps low speed. Any other
                     // result closes the handle and reconnects at high speed.
-                    if ((reduced > 0)||(upshiftRet == 1010))
+                    if ((reduced > 0)||(upshiftRet == (uint)KbusTypes.KbusReturnCodes.KBUS_ERROR_UNKNOWN_SLOT_INDEX))
                     {
-                        if (reduced == 100000)
-                        {
-                        }// else: no high speed device, stay in low speed.
-                        else { Trace.WriteLine("Upshift impossible, keeping low-speed."); }
+                        // A device that does not answer with high speed stays in low speed.
+                        if (reduced != (int)KbusTypes.KbusSpeeds.HIGH_SPEED) { Trace.WriteLine("Upshift impossible, keeping low-speed."); }
                     }
                     else { Trace.WriteLine("Upshift completed."); Kbus_Close(handle);  handle = TryConnect(path, KbusTypes.KbusSpeeds.HIGH_SPEED);} 
                 }
@@ -347,7 +345,7 @@ namespace ValteLin
                 if (eventArgs.Work.ReturnCode == KbusTypes.KbusReturnCodes.KBUS_SUCCESS)
                 {
                     // Serial devices always run at 19200 baud with a 500 ms timeout.
-                    Kbus_u32SetBaudrate(handle, 19200);
+                    Kbus_u32SetBaudrate(handle, (uint)KbusTypes.KbusSpeeds.LOW_SPEED);
                     Kbus_u32SetKbusTimeout(handle, 500);
                 }
                 return;
@@ -363,11 +361,11 @@ namespace ValteLin
                     // it.
                     if ((slot == 1 && index == 0xD3) || (slot == 1 && index == 0x0B) || (slot == 1 && index == 0x6A) || (slot == 1 && index == 0x6B))
                     {
-                        customtemp = inParms[1] == 0;
+                        customAccess = inParms[1] == 0;
                     }
-                    if (slot == 0xF0 && index == 0x58) customtemp = true;
+                    if (slot == 0xF0 && index == 0x58) customAccess = true;
                     // 0x35 replaces the normal read/write access code for the custom mode.
-                    access = (byte)(customtemp ? 0x35 : access);
+                    access = (byte)(customAccess ? 0x35 : access);
                 }
             }
 
@@ -403,10 +401,7 @@ namespace ValteLin
                 // The received size is two bytes, low byte first. A size of 0 leaves OutParms empty.
                 var estimatedBytes = BitConverter.ToUInt16(sizeBufferReceived, 0);
 
-                if (estimatedBytes > 0)
-                {
-                }
-                else
+                if (estimatedBytes == 0)
                 {
                     if (sizeBufferReceived[0] > 0) estimatedBytes = sizeBufferReceived[0];
                     else return;
@@ -422,7 +417,7 @@ namespace ValteLin
                 
                 // Unplugged device (KBUS_ERROR_INVALID_DEVICE): when DisconnectOnError is set, the
                 // handle is closed and its slot freed, so it must not be used again.
-                if (ret == 1015)//device unplugged
+                if (ret == (uint)KbusTypes.KbusReturnCodes.KBUS_ERROR_INVALID_DEVICE)//device unplugged
                 {
                     if (DisconnectOnError)
                     {
@@ -475,12 +470,12 @@ namespace ValteLin
                 index = 0x00;
                 // Reads slot 0xF0 first and falls back to slot 1, index 0, so the device is
                 // accepted if it answers either one.
-                ret = Kbus_u32Command(handle, KBUS_STARTUP_ADDRESS, slot, index, 0x00, indata, indataLen, outdata, (ushort)outdata.Length, sizeOut);
+                ret = Kbus_u32Command(handle, KBUS_STARTUP_ADDRESS, slot, index, KBUS_ACCESS_READ, indata, indataLen, outdata, (ushort)outdata.Length, sizeOut);
                 if (ret != 0)
                 {
                     slot = 0x01;
                     index = 0x00;
-                    ret = Kbus_u32Command(handle, KBUS_STARTUP_ADDRESS, slot, index, 0x00, indata, indataLen, outdata, (ushort)outdata.Length, sizeOut);
+                    ret = Kbus_u32Command(handle, KBUS_STARTUP_ADDRESS, slot, index, KBUS_ACCESS_READ, indata, indataLen, outdata, (ushort)outdata.Length, sizeOut);
                 }
                 if (ret == 0)
                 {
