@@ -42,9 +42,9 @@ namespace ValteLin.StorageCard {
             get {
                 uint[] flashMap = new uint[FlashInfo.SectorCount];
 
-                foreach ( TOC.TOCEntryBase temp in this.toc.Entries ) {
-                    for ( uint sec = FlashInfo.Adr2SectorNo( temp.FlashStartAddress ); sec < FlashInfo.SectorCount; sec++ ){
-                        uint secEnd = temp.FlashStartAddress + temp.FlashSize;
+                foreach ( TOC.TOCEntryBase entry in this.toc.Entries ) {
+                    for ( uint sec = FlashInfo.Adr2SectorNo( entry.FlashStartAddress ); sec < FlashInfo.SectorCount; sec++ ){
+                        uint secEnd = entry.FlashStartAddress + entry.FlashSize;
                         if ( sec > FlashInfo.Adr2SectorNo( secEnd ) ){
                             break;
                         }
@@ -83,8 +83,8 @@ namespace ValteLin.StorageCard {
         public void DetectCardType() {
             uint pageNo = 0;
             Byte[] dataBuffer = new Byte[FlashInfo.BytesPerPageCount * FlashInfo.TOCpageCount];
-            KbusTypes.KbusReturnCodes temp = this._cmd.ReadPage( pageNo, dataBuffer, 0 );
-            if ( temp != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
+            KbusTypes.KbusReturnCodes result = this._cmd.ReadPage( pageNo, dataBuffer, 0 );
+            if ( result != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
                 Trace.TraceError( "Read page {0} failed.", pageNo );
                 throw new IOException( "Read page failed.", (int) pageNo );
             }
@@ -110,8 +110,8 @@ namespace ValteLin.StorageCard {
             FlashInfo.SwitchTOC(which);
             Trace.TraceInformation( "Read pages from {0}.TOC ...", which );
             for ( uint pageNo = FlashInfo.TOCfirstPage; pageNo <= FlashInfo.TOClastPage; pageNo++ ) {
-                KbusTypes.KbusReturnCodes temp = this._cmd.ReadPage( pageNo, dataBuffer, offsetInDataBuffer );
-                if ( temp != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
+                KbusTypes.KbusReturnCodes result = this._cmd.ReadPage( pageNo, dataBuffer, offsetInDataBuffer );
+                if ( result != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
                     Trace.TraceError( "Read page {0} failed.", pageNo );
                     throw new IOException( "Read page failed.", (int) pageNo );
                 }
@@ -136,8 +136,7 @@ namespace ValteLin.StorageCard {
         /// </summary>
         public void ReadTOC() {
             _FwInfos.Clear();
-            Byte[] dataBuffer = null;
-            dataBuffer = ReadTOCRawData( 1 );
+            Byte[] dataBuffer = ReadTOCRawData( 1 );
             if ( dataBuffer == null ) {
                 dataBuffer = ReadTOCRawData( 2 );
             }
@@ -146,11 +145,10 @@ namespace ValteLin.StorageCard {
             }
             this.toc = new TOC();
             this.toc.Bytes = dataBuffer;
-            int i = 0;
             foreach ( TOC.TOCEntryBase entry in this.toc.Entries ) {
                 // Entry types that fail the cast or are not 1 or 2 stay in the TOC but get no row
                 // in FwInfos.
-                if ( entry.EntryType == 1 ) {
+                if ( entry.EntryType == TOC.ENTRY_TYPE_HEX ) {
                     TOC.TOCEntryHex hexEntry = entry as TOC.TOCEntryHex;
                     if ( hexEntry == null ) continue;
                     IdentInfo identInfo = hexEntry.IdentInfoBlock.BytesToIdentInfo();
@@ -162,7 +160,7 @@ namespace ValteLin.StorageCard {
                         SubTypeName      = ProductNameById( identInfo.Id ),
                         Size             = (int) entry.FlashSize
                     } );
-                } else if ( entry.EntryType == 2 ) {
+                } else if ( entry.EntryType == TOC.ENTRY_TYPE_ZIPX ) {
                     TOC.TOCEntryZipx zipxEntry = entry as TOC.TOCEntryZipx;
                     if ( zipxEntry == null ) continue;
                     IdentInfo identInfo = zipxEntry.IdentInfoBlock.BytesToIdentInfo();
@@ -175,7 +173,6 @@ namespace ValteLin.StorageCard {
                         Size             = (int) entry.FlashSize
                     } );
                 }
-                i++;
             }
             OnPropertyChanged( "FwInfos" );
             OnPropertyChanged( "Sectors" );
@@ -200,9 +197,9 @@ namespace ValteLin.StorageCard {
 
             Trace.TraceInformation( "Erase TOC sectors." );
             foreach ( uint sector in FlashInfo.TOCsectors ) {
-                KbusTypes.KbusReturnCodes temp = this._cmd.EraseSector( sector );
+                KbusTypes.KbusReturnCodes result = this._cmd.EraseSector( sector );
 
-                if ( temp != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
+                if ( result != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
                     Trace.TraceError( "Erase sector {0} failed.", sector );
                     throw new IOException( "Erase sector failed.", (int) sector );
                 }
@@ -224,8 +221,8 @@ namespace ValteLin.StorageCard {
                 Array.Copy( tocData, dataIndex, tocRaw , dataIndex, length );
                 Array.Copy( tocData, dataIndex, pageData , 0, length );
 
-                KbusTypes.KbusReturnCodes temp = this._cmd.WritePage( pageNo, pageData );
-                if ( temp != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
+                KbusTypes.KbusReturnCodes result = this._cmd.WritePage( pageNo, pageData );
+                if ( result != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
                     Trace.TraceError( "Write TOC page {0} failed.", pageNo );
                     throw new IOException( "Write TOC page failed.", (int) pageNo );
                 }
@@ -240,8 +237,8 @@ namespace ValteLin.StorageCard {
             byte[] crcData = Enumerable.Repeat<byte>( 0xFF, (int) FlashInfo.BytesPerPageCount ).ToArray();
             crcData[crcData.Length - 2] = BitConverter.GetBytes( crc )[0];
             crcData[crcData.Length - 1] = BitConverter.GetBytes( crc )[1];
-            KbusTypes.KbusReturnCodes tempRet = this._cmd.WritePage( FlashInfo.TOClastPage, crcData );
-            if ( tempRet != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
+            KbusTypes.KbusReturnCodes crcResult = this._cmd.WritePage( FlashInfo.TOClastPage, crcData );
+            if ( crcResult != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
                 Trace.TraceError( "Write Crc to page {0} failed.", FlashInfo.TOClastPage );
                 throw new IOException( "Write Crc to page failed.", (int) FlashInfo.TOClastPage );
             }
@@ -256,10 +253,10 @@ namespace ValteLin.StorageCard {
         /// </summary>
         public static void DecodeFile( string filePath, StorageCardUpdateFile updFile ){
             updFile.FilePath    = Path.GetTempFileName();
-            LibCrypt.ReturnCode temp = LibCrypt.lcr_u32InitLib( LibCrypt.au32Bucket );
-            temp = LibCrypt.lcr_u32DecodeFile( LibCrypt.GetNextToken(), filePath, updFile.FilePath );
+            LibCrypt.lcr_u32InitLib( LibCrypt.au32Bucket );
+            LibCrypt.ReturnCode result = LibCrypt.lcr_u32DecodeFile( LibCrypt.GetNextToken(), filePath, updFile.FilePath );
             LibCrypt.lcr_Free();
-            if ( temp != LibCrypt.ReturnCode.LCR_OK ) {
+            if ( result != LibCrypt.ReturnCode.LCR_OK ) {
                 File.Delete( updFile.FilePath );
                 throw new FileFormatException( "Decode LCR-file failed" );
             }
@@ -275,9 +272,9 @@ namespace ValteLin.StorageCard {
             else
                 updFile.FilePath = filePath.Replace( Path.GetExtension( filePath ), ".LCR" );
 
-            LibCrypt.ReturnCode temp = LibCrypt.lcr_u32InitLib( LibCrypt.au32Bucket );
-            temp = LibCrypt.lcr_u32EncodeFile( LibCrypt.GetNextToken(), filePath, updFile.FilePath );
-            if ( temp != LibCrypt.ReturnCode.LCR_OK ) throw new FileFormatException( "Decode LCR-file failed" );
+            LibCrypt.lcr_u32InitLib( LibCrypt.au32Bucket );
+            LibCrypt.ReturnCode result = LibCrypt.lcr_u32EncodeFile( LibCrypt.GetNextToken(), filePath, updFile.FilePath );
+            if ( result != LibCrypt.ReturnCode.LCR_OK ) throw new FileFormatException( "Decode LCR-file failed" );
             LibCrypt.lcr_Free();
         }
 
@@ -287,7 +284,7 @@ namespace ValteLin.StorageCard {
         /// </summary>
         public static StorageCardUpdateFile LoadBinx( string filePath, StorageCardUpdateFile updateFile ) {
             if ( updateFile == null ) updateFile = new StorageCardUpdateFile();
-            updateFile.Type         = 2;
+            updateFile.Type         = TOC.ENTRY_TYPE_ZIPX;
             Byte[] fileData;
             IdentInfo identInfo;
             try {
@@ -326,7 +323,7 @@ namespace ValteLin.StorageCard {
         /// </summary>
         public static StorageCardUpdateFile LoadArchive( string zipFilePath, StorageCardUpdateFile updateFile ) {
             if ( updateFile == null ) updateFile = new StorageCardUpdateFile();
-            updateFile.Type     = 2;
+            updateFile.Type     = TOC.ENTRY_TYPE_ZIPX;
             ZipStorer zip                = ZipStorer.Open( zipFilePath, FileAccess.Read );
             List<ZipStorer.ZipFileEntry> dir = zip.ReadCentralDir();
             // Temp names come from GetTempFileName with a suffix swapped in, so the extracted
@@ -384,7 +381,7 @@ namespace ValteLin.StorageCard {
             uint          iiAdd                 = 0;
 
             bool isFound = false;
-            string kerr = "";
+            string unmatchedId = "";
             foreach (KeyValuePair<string, UpdateInfo> entry in uCardDev.SupportedDevices) {
                 UpdateInfo info = entry.Value;
                 uiBlock = info.UpdateInfoToBytes();
@@ -392,8 +389,8 @@ namespace ValteLin.StorageCard {
                 // LoadFile may lower it through ref, and Size then takes the lowered value.
                 flashSize               = info.FlashSize * 1024;
                 updateFile.BinData      = new Byte[flashSize];
-                IntelHex.ReturnCode temp= IntelHex.LoadFile( hexFilePath, uiBlock, updateFile.BinData, ref flashSize, iiBlock, ref iiAdd );
-                if ( temp != IntelHex.ReturnCode.HEX_SUCCESS ) throw new FileFormatException( "Parse HEX-file failed" );
+                IntelHex.ReturnCode result = IntelHex.LoadFile( hexFilePath, uiBlock, updateFile.BinData, ref flashSize, iiBlock, ref iiAdd );
+                if ( result != IntelHex.ReturnCode.HEX_SUCCESS ) throw new FileFormatException( "Parse HEX-file failed" );
 
                 String id = iiBlock.BytesToIdentInfo().Id;
                 Trace.TraceInformation("Project-ID from file: {0} vs. Project-ID from supported Devices {1}", id, entry.Key);
@@ -403,16 +400,16 @@ namespace ValteLin.StorageCard {
                     break;
                 }
                 // Holds the last ID that did not match, so it can appear in the error message.
-                kerr = id;
+                unmatchedId = id;
             }
 
             if (!isFound) {
                 Trace.TraceInformation("Nicht die passende HEX-Datei.");
-                throw new NotSupportedException("No IdentBlock or unknown device ID: " + kerr);
+                throw new NotSupportedException("No IdentBlock or unknown device ID: " + unmatchedId);
             }
 
             updateFile.FilePath						= hexFilePath;
-            updateFile.Type							= 1;
+            updateFile.Type							= TOC.ENTRY_TYPE_HEX;
             updateFile.IsValid						= true;
             updateFile.Size							= (int) flashSize;
             updateFile.UpdateInfoBlock				= uiBlock;
@@ -431,10 +428,8 @@ namespace ValteLin.StorageCard {
         /// strings are returned unchanged.
         /// </summary>
         public static string DottedVersion( string version ) {
-            string ret = "";
             if ( version.Length < 6 ) return version;
-            ret     = ret + version.Substring( 0, 2 ) + "." + version.Substring(2, 2 ) + "." + version.Substring( 4, 2 );
-            return ret;
+            return version.Substring( 0, 2 ) + "." + version.Substring(2, 2 ) + "." + version.Substring( 4, 2 );
         }
 
         public static string ProductNameById( string Id ){
@@ -498,8 +493,8 @@ namespace ValteLin.StorageCard {
             // The end sector holds the image's last byte, so an image ending exactly on a boundary
             // leaves the sector after it alone.
             for ( uint secNo = FlashInfo.Adr2SectorNo( startAddress ); secNo <= FlashInfo.Adr2SectorNo( startAddress + (uint) binDataLength - 1 ); secNo++ ) {                
-                KbusTypes.KbusReturnCodes temp = this._cmd.EraseSector( (uint) secNo );
-                if ( temp != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
+                KbusTypes.KbusReturnCodes result = this._cmd.EraseSector( secNo );
+                if ( result != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
                     Trace.TraceError( "Erase sector {0} failed.", secNo );
                     throw new IOException( "Erase sector failed.", (int) secNo );
                 }
@@ -524,8 +519,8 @@ namespace ValteLin.StorageCard {
                 }
 
                 realSize +=  length;
-                KbusTypes.KbusReturnCodes temp = this._cmd.WritePage( pageNo, pageData );
-                if ( temp != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
+                KbusTypes.KbusReturnCodes result = this._cmd.WritePage( pageNo, pageData );
+                if ( result != KbusTypes.KbusReturnCodes.KBUS_SUCCESS ) {
                     Trace.TraceError( "Write data page {0} failed.", pageNo );
                     throw new IOException( "Write data page {0} failed.", (int) pageNo );
                 }
@@ -538,15 +533,15 @@ namespace ValteLin.StorageCard {
 
         /// <summary>
         /// Returns the byte address of the first run of free sectors from DataStartSectorNo on that
-        /// holds the data, or UInt32.MaxValue when no run fits. The sector size is assumed here as
-        /// 16 pages of 256 bytes, 4096 bytes, so a 10000-byte image needs 3 sectors.
+        /// holds the data, or UInt32.MaxValue when no run fits. A sector is 16 pages of 256 bytes,
+        /// 4096 bytes, so a 10000-byte image needs 3 sectors.
         /// </summary>
         private uint FindFreeSpace( int binDataLength ) {
             uint[] flashMap = new uint[FlashInfo.SectorCount];
 
-            foreach ( TOC.TOCEntryBase temp in this.toc.Entries ) {
-                for ( uint sec = FlashInfo.Adr2SectorNo( temp.FlashStartAddress ); sec < FlashInfo.SectorCount; sec++ ){
-                    uint secEnd = temp.FlashStartAddress + temp.FlashSize;
+            foreach ( TOC.TOCEntryBase entry in this.toc.Entries ) {
+                for ( uint sec = FlashInfo.Adr2SectorNo( entry.FlashStartAddress ); sec < FlashInfo.SectorCount; sec++ ){
+                    uint secEnd = entry.FlashStartAddress + entry.FlashSize;
                     if ( sec > FlashInfo.Adr2SectorNo( secEnd ) ){
                         break;
                     }
@@ -562,8 +557,8 @@ namespace ValteLin.StorageCard {
                         if ( flashMap[secTemp] == 1 ) break;
                         freeSectorCount++;
                     }
-                    if ( freeSectorCount*256*16 >= binDataLength ) 
-                        return secNo*16*FlashInfo.BytesPerPageCount;
+                    if ( freeSectorCount*FlashInfo.BytesPerPageCount*FlashInfo.PagesPerSectorCount >= binDataLength ) 
+                        return secNo*FlashInfo.PagesPerSectorCount*FlashInfo.BytesPerPageCount;
                     // Jumps past the free run that was too short; the loop's own increment then
                     // also steps over the used sector that ended it.
                     secNo = secNo + (uint) freeSectorCount;

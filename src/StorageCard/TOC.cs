@@ -127,7 +127,7 @@ namespace ValteLin.StorageCard {
         private Byte[] Serialize() {
             List<byte> buffer = new List<Byte>();
             foreach ( TOCEntryBase entry in TOCData ) {
-                ushort          length  = (ushort) entry.EntryLength;
+                ushort          length  = entry.EntryLength;
                 int             size    = Marshal.SizeOf( entry );
                 Byte[]          data    = new Byte[length];
                 IntPtr          entryPtr = Marshal.AllocHGlobal( size );
