@@ -196,7 +196,7 @@ namespace ValteLin.Models
         {
             get
             {
-                MtObservableCollection<AbstractDeviceType> testDeviceTypes = new MtObservableCollection<AbstractDeviceType>();
+                MtObservableCollection<AbstractDeviceType> permittedDeviceTypes = new MtObservableCollection<AbstractDeviceType>();
 
                 foreach (AbstractDeviceType s in _DeviceTypeList)
                 {
@@ -204,9 +204,9 @@ namespace ValteLin.Models
                     // while a debugger is attached. Each read builds a new collection.
                     if (Settings.Default.PermittedDeviceTypes.Contains(s.MainDeviceTypeId)//
                     || Debugger.IsAttached)
-                        testDeviceTypes.Add(s);
+                        permittedDeviceTypes.Add(s);
                 }
-                return testDeviceTypes;
+                return permittedDeviceTypes;
             }
         }
         public bool IsDebugging { get { return Debugger.IsAttached; } }
@@ -236,9 +236,6 @@ namespace ValteLin.Models
                 IsBackground = true,
                 Priority = ThreadPriority.Highest
             };
-
-            if (_step == Step.Initial)
-                _step = Step.Initial;
 
             _handler.Start();
         }
@@ -326,9 +323,7 @@ namespace ValteLin.Models
 
             for (int i = 0; i < paths.Length; i++)
             {
-                // The start value is never read, because CheckLoad always assigns proposedPta.
-                Utils.Pta proposedPta = new Pta(0, 0, 88);
-                byte[] load_result = CheckLoad(paths[i], out proposedPta);
+                byte[] load_result = CheckLoad(paths[i], out Pta proposedPta);
 
                 // No PTA combination accepted the file. The entry is marked validated without
                 // being marked valid.
@@ -402,19 +397,19 @@ namespace ValteLin.Models
                         continue; // No IB, this comb is not included in device
                     }
 
-                    ReturnCode set_info_rc = KbusFlasher.KBF_SetUpdateInfo(SelectedDeviceType.IdentVersion,
+                    ReturnCode returnCode = KbusFlasher.KBF_SetUpdateInfo(SelectedDeviceType.IdentVersion,
                                                                            IB, UIB);
 
-                    if (set_info_rc != ReturnCode.KBF_OK)
+                    if (returnCode != ReturnCode.KBF_OK)
                     {
-                        Trace.TraceInformation("KBF_SetUpdateInfo failed, returnCode : {0}", set_info_rc);
+                        Trace.TraceInformation("KBF_SetUpdateInfo failed, returnCode : {0}", returnCode);
                         continue;
                     }
 
                     byte[] load_result = new byte[80];
                     try
                     {
-                        set_info_rc = KbusFlasher.KBF_LoadHexFile(new System.Text.StringBuilder(string.Copy(filePath)),
+                        returnCode = KbusFlasher.KBF_LoadHexFile(new StringBuilder(filePath),
                                                              load_result);
                     }
                     catch (System.AccessViolationException exc)
@@ -425,9 +420,9 @@ namespace ValteLin.Models
 
                     // KBF_UNKOWN_SUCCESS also counts as loaded. A split HEX file answers its first
                     // load with the ident block, and that block is all this check reads.
-                    if (set_info_rc != ReturnCode.KBF_OK && set_info_rc != ReturnCode.KBF_UNKOWN_SUCCESS)
+                    if (returnCode != ReturnCode.KBF_OK && returnCode != ReturnCode.KBF_UNKOWN_SUCCESS)
                     {
-                        Trace.TraceInformation("KBF_LoadHexFile failed, returnCode : {0}", set_info_rc);
+                        Trace.TraceInformation("KBF_LoadHexFile failed, returnCode : {0}", returnCode);
                         continue;
                     }
                     
@@ -592,7 +587,7 @@ namespace ValteLin.Models
                                                   IB, UIB);
 
                     byte[] load_result = new byte[80];
-                    ReturnCode returnCode = KbusFlasher.KBF_LoadHexFile(new System.Text.StringBuilder(string.Copy(file.FilePath)),
+                    ReturnCode returnCode = KbusFlasher.KBF_LoadHexFile(new StringBuilder(file.FilePath),
                                                          load_result);
 
                     // In a split HEX file the first call produces
@@ -603,7 +598,7 @@ namespace ValteLin.Models
                         // for the second load, which then yields the data to flash.
                         KbusFlasher.KBF_SetUpdateInfo(SelectedDeviceType.IdentVersion,
                                                       load_result, UIB);
-                        returnCode = KbusFlasher.KBF_LoadHexFile(new System.Text.StringBuilder(string.Copy(file.FilePath)),
+                        returnCode = KbusFlasher.KBF_LoadHexFile(new StringBuilder(file.FilePath),
                                                              load_result);
                     }
 
@@ -689,7 +684,7 @@ namespace ValteLin.Models
                         continue;
                     }
 
-                    rc = KbusFlasher.KBF_LoadHexFile(new System.Text.StringBuilder(string.Copy(path)),
+                    rc = KbusFlasher.KBF_LoadHexFile(new StringBuilder(path),
                                                          load_result);
 
                     if (rc != ReturnCode.KBF_OK && rc != ReturnCode.KBF_UNKOWN_SUCCESS)
