@@ -39,23 +39,19 @@ namespace ValteLin.Utils
 
         public override void WriteLine(string message)
         {
-            var stackTraceAnalysier = new StackTrace();
+            var stackTrace = new StackTrace();
             // Frame 3 is taken as the Trace method that started this call, and its name picks the
             // category.
-            if (stackTraceAnalysier.FrameCount >= 3)
+            if (stackTrace.FrameCount >= 3)
             {
-                switch (stackTraceAnalysier.GetFrame(3).GetMethod().Name)
+                switch (stackTrace.GetFrame(3).GetMethod().Name)
                 {
                     case ("TraceError"):
-                        WriteLine(message, stackTraceAnalysier.GetFrame(3).GetMethod().Name.Equals("TraceError")
-                            ? "ERROR"
-                            : "");
+                        WriteLine(message, "ERROR");
                         break;
 
                     case ("TraceWarning"):
-                        WriteLine(message, stackTraceAnalysier.GetFrame(3).GetMethod().Name.Equals("TraceWarning")
-                            ? "WARNING"
-                            : "");
+                        WriteLine(message, "WARNING");
                         break;
 
                     // Information messages carry no category, the same as any other source.
@@ -77,16 +73,9 @@ namespace ValteLin.Utils
         //MS issue:  WriteLine doesn't call Write, doesn't prefix, no Flush, doesn't check for null Writer...
         public override void WriteLine(string message, string category)
         {
-            if (!string.IsNullOrEmpty(category))
+            if (!string.IsNullOrEmpty(category) && category != "ERROR")
             {
-                if (category == "ERROR")
-                {
-                    ;
-                }
-                else
-                {
-                    var CAN = new BooleanSwitch(category, "Enables Tracing of commands send to the device");
-                }
+                new BooleanSwitch(category, "Enables Tracing of commands send to the device");
             }
 
             try

@@ -20,7 +20,7 @@ namespace ValteLin.Utils
         {
             get
             {
-                if (_firstTry == true)
+                if (_firstTry)
                 {
                     _firstTry = false;
                     try
@@ -82,8 +82,7 @@ namespace ValteLin.Utils
                     Trace.TraceError("unknown encoding of file: " + inputFileName);
                 }
             }
-            string content = sb.ToString();
-            return content;
+            return sb.ToString();
         }
     }
 }
