@@ -19,7 +19,7 @@ namespace ValteLin
         /// Decoded again on every read. A null block gives a default UpdateInfo, not null.
         /// </summary>
         public UpdateInfo UpdateInfo =>
-            UpdateInfoBlock == null ? new UpdateInfo() : ValteLin.Types.KBusFlasherTypes.BytesToUpdateInfo(UpdateInfoBlock);
+            UpdateInfoBlock == null ? new UpdateInfo() : BytesToUpdateInfo(UpdateInfoBlock);
 
         public string DeviceTypeId { get; set; }
         public string SubTypeName { get; set; }
@@ -42,7 +42,7 @@ namespace ValteLin
                 if (!String.IsNullOrEmpty(SubTypeName))
                     return $"{SubTypeName.Trim()} {Version} (Build {BuildNumber})";
                 // Shown when there is no subtype name, for example "1.2 (Build 34)".
-                return "" + Version + " (Build " + BuildNumber + ")";
+                return Version + " (Build " + BuildNumber + ")";
             }
         }
 

@@ -85,11 +85,11 @@ namespace ValteLin
         }
         public void RefreshKbf()
         {
-            int privateTotalTime;
+            int totalTime;
             uint totalPages, currentPages, sections;
             int currentAction;
-            KbusFlasher.KBF_GetUpdateStatus(out currentAction, out totalPages, out currentPages, out sections, out privateTotalTime);
-            Trace.TraceInformation($"remaining [s]: {privateTotalTime} totalPages {totalPages} currentPages {currentPages}");
+            KbusFlasher.KBF_GetUpdateStatus(out currentAction, out totalPages, out currentPages, out sections, out totalTime);
+            Trace.TraceInformation($"remaining [s]: {totalTime} totalPages {totalPages} currentPages {currentPages}");
             // Only these four flasher states update CurrentAction; any other status keeps the last
             // shown action.
             if (currentAction == (int)KBusFlasherTypes.ReturnCode.KBF_STATUS_FLASH_CRC
@@ -100,9 +100,9 @@ namespace ValteLin
 
             // Fixed on the first positive native estimate. Remaining time is shown only after
             // that.
-            if (_totalTime == 0 && privateTotalTime > 0)
+            if (_totalTime == 0 && totalTime > 0)
             {
-                _totalTime = privateTotalTime + _otherWaitTime + _restartWaitTime;
+                _totalTime = totalTime + _otherWaitTime + _restartWaitTime;
                 
             }
             if (CurrentAction == (int)KBusFlasherTypes.ReturnCode.KBF_STATUS_FLASH_CRC)
@@ -113,7 +113,7 @@ namespace ValteLin
                 _restartWaitTime = DecreaseTime(_restartWaitTime, KBusFlasherTypes.ReturnCode.KBF_STATUS_RESET_TRANSMITTER);
             if (_totalTime > 0)
             {
-                RemainingSecs = privateTotalTime + _restartWaitTime + _otherWaitTime;
+                RemainingSecs = totalTime + _restartWaitTime + _otherWaitTime;
                 UpdateMaximum = (int)totalPages;
                 if (RemainingSecs < 0)
                     return;
@@ -137,7 +137,7 @@ namespace ValteLin
                 _lastTime.Add(status, DateTime.Now);
                 return inSecs - 1;
             }
-            int outSecs = (int)((DateTime.Now.Ticks - _lastTime[status].Ticks) / 10000000);
+            int outSecs = (int)((DateTime.Now.Ticks - _lastTime[status].Ticks) / TimeSpan.TicksPerSecond);
             _lastTime[status] = DateTime.Now;
             return inSecs - outSecs > 0 ? inSecs - outSecs : 0;
         }

@@ -14,15 +14,14 @@ namespace ValteLin.DeviceTypes {
 		/// </summary>
 		public Dictionary<string, UpdateInfo> SupportedDevices = new Dictionary<string, UpdateInfo>();
 		/// <summary>
-		/// Same value as MainDeviceTypeId set below; the two must be kept in step if either
-		/// changes.
+		/// The card's MainDeviceTypeId.
 		/// </summary>
 		public static string CardDeviceTypeId = "04711";
 
 		public UCardDeviceType() : base() {
 			IdentVersion = 1;
 			DeviceTypeName = "Update/Repair Card";
-			MainDeviceTypeId = "04711";
+			MainDeviceTypeId = CardDeviceTypeId;
 
 			IsUniversal = false;
 			CanComPort = false;
