@@ -96,7 +96,7 @@ namespace ValteLin
                 Trace.WriteLine("Starting ValteLin application. Using KbusFlasher.dll version: " + KbusFlasher.KbfVersion);
                 Trace.WriteLine("                           Using Kbus.dll version: " + KbusHidFactory.KbusDllVersion);
                 Trace.WriteLine("                           Using IntelHex.dll version: " + IntelHex.IntelHexDllVersion);
-                Trace.WriteLine("                           Using KnLsBob.dll version: " + LibCrypt.LibCryptDllVersion);
+                Trace.WriteLine("                           Using GalraTra.dll version: " + LibCrypt.LibCryptDllVersion);
 
                 // KbusCommands.xml is expected among the files extracted into TempDir.
                 KbusCommandList.Set = new KbusCommandList(TempDir + "\\KbusCommands.xml");
