@@ -99,9 +99,7 @@ namespace ValteLin
                 {
                     foreach (KeyValuePair<String, FirmwareRow> row in fwRows)
                     {
-                        if (uf.Pta == null)
-                        { }
-                        else if (row.Value.SoftwareType == uf.SubTypeName || row.Value.PtaString == uf.Pta.ByteString)
+                        if (uf.Pta != null && (row.Value.SoftwareType == uf.SubTypeName || row.Value.PtaString == uf.Pta.ByteString))
                         {
                             // The file takes the matched row's PTA. Rows already claimed by an
                             // earlier file are passed over, so each file lands on the first free
@@ -130,14 +128,7 @@ namespace ValteLin
                     // the same PTA still overwrites the row's displayed file and version.
                     if (!selectedRows.ContainsKey(updatePta.ByteString))
                     {
-                        if ((uf.DeviceTypeId.StartsWith("00005") || uf.DeviceTypeId.StartsWith("00004")) && updatePta.A > 1)
-                        {
-                            selectedRows.Add(updatePta.ByteString, uf);
-                        }
-                        else
-                        {
-                            selectedRows.Add(updatePta.ByteString, uf);
-                        }
+                        selectedRows.Add(updatePta.ByteString, uf);
                     }
                 }
             }
