@@ -97,7 +97,7 @@ namespace ValteLin
                 Trace.WriteLine("GotoBootloader send.");
                 // Only an error result from this jump stops the connection. The reply length is
                 // just logged.
-                var result = KbusCommandExecutor.Exec(_discoveryTransmitter, 0xF, "GotoBootloader", new byte[] { 0x58 },
+                var result = KbusCommandExecutor.Exec(_discoveryTransmitter, KbusHidFactory.KBUS_STARTUP_ADDRESS, "GotoBootloader", new byte[] { 0x58 },
                     true);
                 if (result.IsErrorResult)
                 {
@@ -108,7 +108,7 @@ namespace ValteLin
 
                 // The result of EndUpdate is ignored, so a device with no update in progress still
                 // connects.
-                KbusCommandExecutor.Exec(_discoveryTransmitter, 0xF, "EndUpdate", new byte[] { }, true);
+                KbusCommandExecutor.Exec(_discoveryTransmitter, KbusHidFactory.KBUS_STARTUP_ADDRESS, "EndUpdate", new byte[] { }, true);
 
                 var deviceInfo = new ComDevice
                 {
@@ -143,7 +143,7 @@ namespace ValteLin
 
             try
             {
-                KbusCommandExecutor.Exec(_discoveryTransmitter, 0xF, "EndUpdate", new byte[] { }, true);
+                KbusCommandExecutor.Exec(_discoveryTransmitter, KbusHidFactory.KBUS_STARTUP_ADDRESS, "EndUpdate", new byte[] { }, true);
 
                 _discoveryTransmitter.SetTimeout(1500);
 
@@ -161,7 +161,7 @@ namespace ValteLin
                         Pta = pta.Clone(),
                         DeviceTypeId = DeviceDefinition.MainDeviceTypeId
                     };
-                    KbusCommandExecutor.Exec(_discoveryTransmitter, 0xF, "SelectPTA", new[] { pta.P, pta.T, pta.A },
+                    KbusCommandExecutor.Exec(_discoveryTransmitter, KbusHidFactory.KBUS_STARTUP_ADDRESS, "SelectPTA", new[] { pta.P, pta.T, pta.A },
                         true);
 
                     KbusCommandResult result;
@@ -170,7 +170,7 @@ namespace ValteLin
                     {
                         try
                         {
-                            result = KbusCommandExecutor.Exec(_discoveryTransmitter, 0xF, "UpdateInfo", new byte[] { },
+                            result = KbusCommandExecutor.Exec(_discoveryTransmitter, KbusHidFactory.KBUS_STARTUP_ADDRESS, "UpdateInfo", new byte[] { },
                                 false);
                         }
                         catch (CommandException)
@@ -191,7 +191,7 @@ namespace ValteLin
                         }
                     }
 
-                    result = KbusCommandExecutor.Exec(_discoveryTransmitter, 0xF, "IdentBlockOfPDA",
+                    result = KbusCommandExecutor.Exec(_discoveryTransmitter, KbusHidFactory.KBUS_STARTUP_ADDRESS, "IdentBlockOfPDA",
                         new[] { pta.P, pta.T, pta.A }, false);
                     // An error reply ends the scan as a communication error.
                     if (result.IsErrorResult)
@@ -292,14 +292,14 @@ namespace ValteLin
 
             try
             {
-                var result = KbusCommandExecutor.Exec(_discoveryTransmitter, 0xF, "EndUpdate", new byte[] { }, true);
+                var result = KbusCommandExecutor.Exec(_discoveryTransmitter, KbusHidFactory.KBUS_STARTUP_ADDRESS, "EndUpdate", new byte[] { }, true);
 
                 _discoveryTransmitter.SetTimeout(1500);
                 try
                 {
                     // If this command throws, result keeps the EndUpdate reply, and the 80-byte
                     // length check below decides whether a bootloader entry is added.
-                    result = KbusCommandExecutor.Exec(_discoveryTransmitter, 0xF, "BootloaderIdentBlockOld",
+                    result = KbusCommandExecutor.Exec(_discoveryTransmitter, KbusHidFactory.KBUS_STARTUP_ADDRESS, "BootloaderIdentBlockOld",
                         new byte[] { }, false);
                 }
                 catch (CommandException)
@@ -328,7 +328,7 @@ namespace ValteLin
                     Firmwares.Add(null);
                 }
 
-                result = KbusCommandExecutor.Exec(_discoveryTransmitter, 0xF, "MainwareIdentBlockOld", new byte[] { },
+                result = KbusCommandExecutor.Exec(_discoveryTransmitter, KbusHidFactory.KBUS_STARTUP_ADDRESS, "MainwareIdentBlockOld", new byte[] { },
                     false);
 
                 Trace.WriteLine(result.CommandName + " [bytes]: " + result.RawData.Length);
@@ -401,7 +401,7 @@ namespace ValteLin
                     
                     Trace.WriteLine("SetBaudrate to: " + updateInfo.MaxBaudrate);
 
-                    var result = KbusCommandExecutor.Exec(transmitter, 0xF, "SetBaudrate",
+                    var result = KbusCommandExecutor.Exec(transmitter, KbusHidFactory.KBUS_STARTUP_ADDRESS, "SetBaudrate",
                         BitConverter.GetBytes(updateInfo.MaxBaudrate), true);
                     if (result.IsErrorResult)
                     {

@@ -67,11 +67,11 @@ namespace ValteLin
                 {
                     // The older bootloader ident block is tried first. If that command throws, the
                     // plain Ident reply is used in its place as the bootloader entry.
-                    result = KbusCommandExecutor.Exec(transmitter, 15, "BootloaderIdentBlockOld", new byte[0], false);
+                    result = KbusCommandExecutor.Exec(transmitter, KbusHidFactory.KBUS_STARTUP_ADDRESS, "BootloaderIdentBlockOld", new byte[0], false);
                 }
                 catch (CommandException)
                 {
-                    result = KbusCommandExecutor.Exec(transmitter, 15, "Ident", new byte[0], false);
+                    result = KbusCommandExecutor.Exec(transmitter, KbusHidFactory.KBUS_STARTUP_ADDRESS, "Ident", new byte[0], false);
                 }
                 // The bootloader entry always has Pta 0/0/0 and the application firmware has
                 // 0/0/1, so the first entry in Firmwares is the bootloader.
@@ -86,7 +86,7 @@ namespace ValteLin
 
                 // A second Ident reads the running firmware. An empty DeviceType is treated like
                 // an error reply.
-                result = KbusCommandExecutor.Exec(transmitter, 15, "Ident", new byte[0], false);
+                result = KbusCommandExecutor.Exec(transmitter, KbusHidFactory.KBUS_STARTUP_ADDRESS, "Ident", new byte[0], false);
                 if (result.GetValueAsAscii("DeviceType").Equals("")) result.IsErrorResult = true;
 
                 // If no firmware answers, a placeholder at 0/0/1 is still added. The device can
