@@ -199,10 +199,9 @@ namespace ValteLin
         {
             // For KbusParms the exception is also stored in the work item, so the caller can see
             // it after the wait.
-            if (workEventArgs.Work is KbusParms)
+            if (workEventArgs.Work is KbusParms param)
             {
-                var param = workEventArgs.Work as KbusParms;
-                if (param != null) param.Exception = workExceptionArgs.Exception;
+                param.Exception = workExceptionArgs.Exception;
             }
 
             if (WorkException != null)
